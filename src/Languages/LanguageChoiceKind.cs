@@ -1,0 +1,3 @@
+namespace FastOCR.Languages;
+
+public enum LanguageChoiceKind { Pack, StandIn }
