@@ -4,7 +4,6 @@ namespace FastOCR.DocumentExport;
 /// Target document type of an export.
 /// </summary>
 public enum ExportFormat { Word, Markdown }
-public enum ExportStage { Writing, Detecting }
 public enum ExportRung { Composed, Layout, Fallback }
 
 /// <summary>

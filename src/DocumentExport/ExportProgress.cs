@@ -5,8 +5,8 @@ public enum ExportStage
 {
     /// <summary>Composing or writing pages.</summary>
     Writing,
-    /// <summary>Checking the written file against the layout words.</summary>
-    Verifying,
+    /// <summary>Detecting the page layout before writing.</summary>
+    Detecting,
 }
 
 /// <summary>Progress of an explicit export, reported to the save dialog.</summary>
