@@ -26,7 +26,7 @@ public sealed class PdfRasterizer : IDisposable
         // Status 4 is read as a password failure: with no password given it means one is needed,
         // otherwise the one given was wrong.
         if (document is null)
-            return new(status == 4 ? string.IsNullOrEmpty(password) ? PdfOpenStatus.NeedsPassword : PdfOpenStatus.WrongPassword : PdfOpenStatus.Corrupt, null);
+            return new(status == 4 ? string.IsNullOrEmpty(password) ? PdfOpenStatus.NeedsPassword : PdfOpenStatus.WrongPassword : PdfOpenStatus.CannotBeOpened, null);
 
         // A document that opens but has no pages is disposed here, because no rasterizer takes
         // ownership of it.

@@ -12,9 +12,9 @@ public sealed class PdfiumPreviewLoader : IPdfPreviewLoader
     public IPdfPreview? Open(string path, string? password)
     {
         PdfOpenResult result = PdfRasterizer.Open(path, password);
-        // Any status other than Success, including a wrong or missing password, yields null with
+        // Any status other than Opened, including a wrong or missing password, yields null with
         // no reason given.
-        if (result.Status != PdfOpenStatus.Success || result.Document is not { } document)
+        if (result.Status != PdfOpenStatus.Opened || result.Document is not { } document)
         {
             return null;
         }
