@@ -22,7 +22,7 @@ public enum DocumentExportErrorKind
     PdfLocked,
 }
 
-public enum LayoutKind { Flow, Lines }
+public enum LayoutKind { Flow, Lines, Empty }
 
 /// <summary>
 /// Builds the page record from the PDF text layer for one zero-based page.

@@ -24,7 +24,7 @@ public sealed partial class DocumentExportBuilder
     public FigureExtractor FigureExtractor { get; init; } = PdfFigures.Extract;
 
     private static (string File, bool Markdown)[] Candidates(ExportFormat format) =>
-        format == ExportFormat.Docx
+        format == ExportFormat.Word
             ? [("result.docx", false)]
             : [("result-markdown.zip", true), ("result.md", false)];
 
@@ -128,7 +128,7 @@ public sealed partial class DocumentExportBuilder
             if (rung1.Failure.Length == 0)
             {
                 return new ExportOutcome(
-                    rung1.Path, format, rung1.HasPictures, Tightened: false, "", Composed: false);
+                    rung1.Path, format, rung1.HasPictures, UsedFallback: false, "", LayoutApplied: false);
             }
 
             // The second pass uses the fallback layout for every page; only its failure aborts,
@@ -141,8 +141,8 @@ public sealed partial class DocumentExportBuilder
             }
 
             return new ExportOutcome(
-                rung2.Path, format, rung2.HasPictures, Tightened: true, Failure: rung1.Failure,
-                Composed: false);
+                rung2.Path, format, rung2.HasPictures, UsedFallback: true, FallbackReason: rung1.Failure,
+                LayoutApplied: false);
         }
     }
 
@@ -258,7 +258,7 @@ public sealed partial class DocumentExportBuilder
             ComposedOutcome write;
             try
             {
-                write = format == ExportFormat.Docx
+                write = format == ExportFormat.Word
                     ? ComposedExport.Docx(records, pages, composedPages, exportDirectory, Language, temporary)
                     : ComposedExport.Markdown(records, pages, composedPages, exportDirectory, temporary);
             }
@@ -269,7 +269,7 @@ public sealed partial class DocumentExportBuilder
             }
 
             cancellationToken.ThrowIfCancellationRequested();
-            var file = format == ExportFormat.Docx
+            var file = format == ExportFormat.Word
                 ? "result.docx"
                 : write.HasPictures ? "result-markdown.zip" : "result.md";
             var destination = Path.Combine(job, file);
@@ -334,7 +334,7 @@ public sealed partial class DocumentExportBuilder
                 // exactly PageCount records.
                 var record = preloaded?[index] ?? source.Record(index);
                 var layout = fallback ? ExportLayout.Fallback(record) : ExportLayout.Layout(record);
-                if (format == ExportFormat.Docx)
+                if (format == ExportFormat.Word)
                 {
                     docx.Append(record, layout);
                 }
@@ -353,7 +353,7 @@ public sealed partial class DocumentExportBuilder
             GuardResult verified;
             try
             {
-                if (format == ExportFormat.Docx)
+                if (format == ExportFormat.Word)
                 {
                     docx.Write(temporary, figure => File.ReadAllBytes(Path.Combine(exportDirectory, figure.Asset)));
                     destination = Path.Combine(job, "result.docx");
@@ -573,13 +573,13 @@ public sealed partial class DocumentExportBuilder
                         // showing why the retry happened.
                         return attempt with
                         {
-                            Notes = [.. attempt.Notes, DiagnosticNote.RetriedWithPdfium(first.Covered, first.Expected)],
+                            Notes = [.. attempt.Notes, DiagnosticNote.RetriedWithPdfium(first.Measured, first.Total)],
                         };
                     }
 
                     // The better-covering of the two measurements is passed on, so the text-only
                     // record reports the higher figure.
-                    first = attempted.Covered > first.Covered ? attempted : first;
+                    first = attempted.Measured > first.Measured ? attempted : first;
                 }
             }
 

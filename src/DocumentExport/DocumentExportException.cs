@@ -13,6 +13,9 @@ public sealed class DocumentExportException : Exception
     /// <summary>Cause of a read failure; null otherwise.</summary>
     public string? Reason { get; }
 
+    public DocumentExportException(DocumentExportErrorKind kind, int page = -1, string? reason = null)
+        : base(Describe(kind, page, reason)) => (Kind, Page, Reason) = (kind, page, reason);
+
     /// <summary>
     /// Page numbers in messages are one-based because the stored page is zero-based; any kind not
     /// listed, including future ones, falls to the generic creation message, and reason is only

@@ -101,6 +101,9 @@ internal static class ExportText
         return right + left > 0 ? right > left : null;
     }
 
+    /// <summary>Direction of one text; see <see cref="Direction(IEnumerable{string})"/>.</summary>
+    public static bool? Direction(string text) => Direction([text]);
+
     /// <summary>Joins recognized words, inserting a space between them unless both
     /// neighbouring words are written without spaces.</summary>
     public static string JoinWords(IEnumerable<string> words)

@@ -11,7 +11,7 @@ public sealed record ExportBuildState(
 {
     public string Title => Stage == ExportStage.Detecting
         ? "Finding headings and pictures…"
-        : Format == ExportFormat.Docx ? "Preparing Word document…" : "Preparing Markdown…";
+        : Format == ExportFormat.Word ? "Preparing Word document…" : "Preparing Markdown…";
 
     /// <summary>
     /// Shows the page being worked on, not the count finished; Min keeps it at the last page once

@@ -51,7 +51,7 @@ public sealed class WpfDialogs(Func<Window> owner) : IDialogs
         // the outcome carries pictures.
         var (title, extension, filter) = outcome.Format switch
         {
-            ExportFormat.Docx => ("Save Word document", ".docx", "Word document (*.docx)|*.docx"),
+            ExportFormat.Word => ("Save Word document", ".docx", "Word document (*.docx)|*.docx"),
             _ when outcome.HasPictures => ("Save Markdown with pictures (ZIP)", ".zip", "Markdown with pictures (ZIP) (*.zip)|*.zip"),
             _ => ("Save Markdown", ".md", "Markdown file (*.md)|*.md"),
         };

@@ -1,4 +1,6 @@
+#if WINDOWS
 using System.Windows.Media.Imaging;
+#endif
 using FastOCR.Pdf;
 
 namespace FastOCR.DocumentExport.Tables;
@@ -28,6 +30,7 @@ internal sealed class GrayImage
             Math.Max(1, Py.Round(pageHeight * pxPerPoint)));
     }
 
+#if WINDOWS
     // Loads an 8-bit gray PNG; any other pixel format is rejected.
     public static GrayImage FromPng(string path)
     {
@@ -43,6 +46,7 @@ internal sealed class GrayImage
         frame.CopyPixels(pixels, width, 0);
         return new GrayImage(width, height, pixels);
     }
+#endif
 
     // Gray value of one pixel: channels decoded to linear light by 2.2,
     // weighted, then encoded back to 8 bits through a 4096-step table.

@@ -58,7 +58,7 @@ static class TableAcceptance
     ];
 
     /// <summary>The rectangle a cell covers on the grid: left, top, right, bottom.</summary>
-    public static (double, double, double, double) CellRect(GridTable table, GridCell cell)
+    public static (double X0, double Y0, double X1, double Y1) CellRect(GridTable table, GridCell cell)
         => (table.Xs[cell.Col], table.Ys[cell.Row], table.Xs[cell.Col + cell.Colspan], table.Ys[cell.Row + cell.Rowspan]);
 
     static double LineHeight(TableScene scene)
