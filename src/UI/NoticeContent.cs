@@ -1,3 +1,3 @@
 namespace FastOCR.UI;
 
-public sealed record NoticeContent(string Title, string Message, string TryAgainLabel, string TryAgainKey);
+public sealed record NoticeContent(string Title, string Message, string TryAgainLabel, string? TryAgainKey);

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using FastOCR.Upload;
 
 namespace FastOCR.UI;
 

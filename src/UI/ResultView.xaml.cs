@@ -174,10 +174,9 @@ public partial class ResultView : UserControl
 
     private void OnDragChipClick(object sender, RoutedEventArgs e)
     {
-        // The first click of a double-click just starts a potential drag;
-        // the second would otherwise also save (drag wins, tap saves).
-        // After a completed drag the synthesized click is swallowed.
-        bool pending = mouseDown || dragged;
+        // A press that became a drag ends in a synthesized click, which is swallowed
+        // (drag wins, tap saves); a plain tap saves.
+        bool pending = dragged;
         mouseDown = false;
         dragged = false;
         if (!pending)

@@ -29,11 +29,11 @@ public sealed class WpfDialogs(Func<Window> owner) : IDialogs
     {
         var dialog = new SaveFileDialog
         {
-            Title = kind == ArtifactKind.SearchablePdf ? "Save searchable PDF" : "Save text",
+            Title = kind == ArtifactKind.Pdf ? "Save searchable PDF" : "Save text",
             FileName = suggestedName,
-            DefaultExt = kind == ArtifactKind.SearchablePdf ? ".pdf" : ".txt",
+            DefaultExt = kind == ArtifactKind.Pdf ? ".pdf" : ".txt",
             AddExtension = true,
-            Filter = kind == ArtifactKind.SearchablePdf
+            Filter = kind == ArtifactKind.Pdf
                 ? "PDF document (*.pdf)|*.pdf"
                 : "Text file (*.txt)|*.txt",
             OverwritePrompt = true,
