@@ -1,5 +1,3 @@
-using FastOCR.Services.LLM;
-
 namespace FastOCR.Processing;
 
 /// <summary>

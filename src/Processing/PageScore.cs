@@ -35,20 +35,20 @@ public static class PageScore
             return 0d;
         }
 
-        var analysis = BadResultRules.Analyse(safe);
+        var analysis = BadResultRules.Analyse(safe, string.Empty, null);
         var features = analysis.Features;
         switch (features.Dominant)
         {
-            case UnicodeScript.Latin:
-            case UnicodeScript.Cyrillic:
-            case UnicodeScript.Greek:
+            case UnicodeScript.Latn:
+            case UnicodeScript.Cyrl:
+            case UnicodeScript.Grek:
                 // Example: 40 non-space characters with an implausible share of 0.25 give 40 × (1
                 // − 0.5) = 20. Any share of 0.5 or more scores 0.
                 return tokens * (1d - System.Math.Min(1d, 2d * features.ImplausibleShare));
 
-            case UnicodeScript.HangulK:
-            case UnicodeScript.KanaJ:
-            case UnicodeScript.HanK:
+            case UnicodeScript.Hang:
+            case UnicodeScript.Kana:
+            case UnicodeScript.Hani:
                 // CJK readings score by matched code points instead of by the non-space count.
                 return PythonText.ToCodePoints(safe).Count(FunctionWords.Instance.CjkAll.Contains);
 

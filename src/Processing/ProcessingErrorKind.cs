@@ -7,5 +7,6 @@ public enum ProcessingErrorKind
 {
     UnsupportedInput, UnsupportedImage, MultiFrameImage, TooLarge, MalformedPdf,
     PasswordRequired, InvalidPassword, SignedPdf, EmptyDocument, UnreadableInput,
-    TempStorageUnavailable, LanguagePackMissing, PageFailed, OutputFailed, RestrictedPdf
+    TempStorageUnavailable, LanguagePackMissing, PageFailed, OutputFailed, RestrictedPdf,
+    MalformedImage, MalformedDocument, StorageVolumeNotReady, StorageBusy, Cancelled, LockTimeout
 }

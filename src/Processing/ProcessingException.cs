@@ -4,10 +4,12 @@ namespace FastOCR.Processing;
 /// <param name="Kind">What went wrong.</param>
 /// <param name="Page">The 1-based page involved, when there is one.</param>
 /// <param name="Detail">Extra display detail a kind cannot carry on its own.</param>
+/// <param name="inner">The failure that caused this one, when there is one.</param>
 public sealed class ProcessingException(
     ProcessingErrorKind kind,
     int? page = null,
-    string? detail = null) : Exception(kind.ToString())
+    string? detail = null,
+    Exception? inner = null) : Exception(kind.ToString(), inner)
 {
     public ProcessingErrorKind Kind { get; } = kind;
     public int? Page { get; } = page;
