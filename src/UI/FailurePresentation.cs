@@ -17,6 +17,8 @@ public static class FailureMessages
         ["UnsupportedImage"] = new("This image format is not supported. Save it as a PNG or JPEG and choose it again, or try textscan.example.", FailureAction.OpenWeb),
         ["MultiFrameImage"] = new("This image contains multiple frames. Save one frame as a single image and try again."),
         ["TooLarge"] = new("This document is too large to read on this PC. Choose a smaller file, or try textscan.example.", FailureAction.OpenWeb),
+        ["MalformedImage"] = new("This image is damaged or cannot be read. Check that it opens in an image viewer, or choose another file."),
+        ["MalformedDocument"] = new("This file is damaged or is not a PDF or image. FastOCR reads PDF, PNG, JPEG, TIFF and BMP files; choose one of those."),
         ["MalformedPdf"] = new("This PDF is damaged or cannot be opened. Check that it opens in a PDF viewer, choose another file, or try textscan.example.", FailureAction.OpenWeb),
         ["PasswordRequired"] = new("Enter the password for this PDF."),
         ["InvalidPassword"] = new("The PDF password is incorrect."),
