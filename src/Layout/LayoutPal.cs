@@ -118,6 +118,31 @@ public sealed class LayoutDetector : IDisposable
 {
     private readonly Handle detector;
 
+    /// <summary>
+    /// Loads the detector for the manifest and weights; a library that is missing or of another
+    /// version, or a detector that will not load, throws <see cref="LayoutException"/>.
+    /// </summary>
+    public unsafe LayoutDetector(byte[] manifestJson, string weightsPath)
+    {
+        LayoutNative.EnsureLoaded();
+        var manifest = new byte[manifestJson.Length + 1];
+        manifestJson.CopyTo(manifest, 0);
+        var weights = Encoding.UTF8.GetBytes(weightsPath + "\0");
+        detector = new Handle();
+        nint failure = 0;
+        nint created;
+        fixed (byte* manifestPointer = manifest)
+        fixed (byte* weightsPointer = weights)
+        {
+            created = LayoutNativeMethods.fastocr_layout_detector_new(manifestPointer, weightsPointer, &failure);
+        }
+        if (created == 0)
+        {
+            throw failure == 0 ? new LayoutException("internal", "library returned no detector") : ErrorOf(failure);
+        }
+        detector.Set(created);
+    }
+
     public unsafe byte[] Detect(byte[] rgb, int width, int height)
     {
         // The buffer must be exactly 3 bytes per pixel; the long product keeps large dimensions

@@ -62,6 +62,126 @@ public sealed class LayoutWorkerClient
         Terminate(child);
     }
 
+    /// <summary>
+    /// Runs the worker over the job's pages and waits for it to end. Each result line is
+    /// recorded and reported to <paramref name="progress"/> as (lines recorded, pages asked);
+    /// pages that never report are marked failed. A worker that does not start, runs past
+    /// <paramref name="timeout"/>, passes <see cref="MemoryLimitBytes"/> or is cancelled ends
+    /// in the outcome, never in an exception.
+    /// </summary>
+    public LayoutWorkerOutcome Run(LayoutWorkerJob job, TimeSpan? timeout = null, Action<int, int>? progress = null)
+    {
+        var outcome = new LayoutWorkerOutcome();
+        var start = new ProcessStartInfo(Executable)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardOutputEncoding = System.Text.Encoding.UTF8,
+            StandardErrorEncoding = System.Text.Encoding.UTF8,
+        };
+        start.ArgumentList.Add(LayoutWorker.Flag);
+        if (job.Background)
+            start.ArgumentList.Add("--background");
+        if (job.ImageJob)
+            start.ArgumentList.Add("--image");
+        start.ArgumentList.Add(job.JobDirectory);
+        start.ArgumentList.Add(job.Manifest);
+        start.ArgumentList.Add(job.Weights);
+        foreach (var page in job.Pages)
+            start.ArgumentList.Add(page.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+        Process child;
+        lock (gate)
+        {
+            // Starting under the lock means a Cancel either comes before (and is reset here, as it
+            // belonged to an earlier run) or finds the process set and kills it.
+            cancelRequested = false;
+            timedOut = false;
+            try
+            {
+                child = Process.Start(start) ?? throw new InvalidOperationException("no process");
+            }
+            catch (Exception failed) when (failed is Win32Exception or InvalidOperationException
+                                               or IOException or PlatformNotSupportedException)
+            {
+                outcome.ExitStatus = -1;
+                FailAll(job, outcome, "worker did not start: " + failed.Message);
+                return outcome;
+            }
+
+            process = child;
+            started++;
+        }
+
+        using (child)
+        {
+            // The worker drains its input first; closing it at once lets that read end.
+            child.StandardInput.Close();
+            var errors = child.StandardError.ReadToEndAsync();
+            long workingSet = 0, commit = 0;
+            var cpu = TimeSpan.Zero;
+            var clock = Stopwatch.StartNew();
+            void Sample()
+            {
+                lock (gate)
+                {
+                    workingSet = Math.Max(workingSet, PeakWorkingSet(child));
+                    commit = Math.Max(commit, PeakCommit(child));
+                    cpu = CpuTime(child) ?? cpu;
+                    if (timeout is { } limit && clock.Elapsed > limit)
+                        timedOut = true;
+                }
+
+                if (commit > MemoryLimitBytes || (timeout is { } deadline && clock.Elapsed > deadline))
+                    Terminate(child);
+            }
+
+            using (new Timer(_ => Sample(), null, TimeSpan.Zero, TimeSpan.FromMilliseconds(250)))
+            {
+                var recorded = 0;
+                while (child.StandardOutput.ReadLine() is { } line)
+                {
+                    if (Record(line, outcome))
+                        progress?.Invoke(++recorded, job.Pages.Count);
+                }
+
+                child.WaitForExit();
+            }
+
+            var error = errors.GetAwaiter().GetResult().Trim();
+            lock (gate)
+            {
+                process = null;
+                cpu = CpuTime(child) ?? cpu;
+                peakWorkingSetBytes = Math.Max(peakWorkingSetBytes, workingSet);
+                peakCommitBytes = Math.Max(peakCommitBytes, commit);
+                cpuSeconds += cpu.TotalSeconds;
+                outcome.Cancelled = cancelRequested;
+                outcome.TimedOut = timedOut;
+            }
+
+            outcome.ExitStatus = child.ExitCode;
+            outcome.WeightsInvalid = child.ExitCode == LayoutWorker.ExitWeightsMismatch;
+            outcome.PeakWorkingSetBytes = workingSet;
+            outcome.PeakCommitBytes = commit;
+            var reason = outcome.Cancelled ? "cancelled"
+                : outcome.TimedOut ? "timed out"
+                : commit > MemoryLimitBytes ? "out of memory"
+                : error.Length > 0 ? error
+                : $"worker exited with {child.ExitCode}";
+            foreach (var page in job.Pages)
+            {
+                if (!outcome.Finished.Contains(page))
+                    outcome.Failed.TryAdd(page, reason);
+            }
+        }
+
+        return outcome;
+    }
+
     private readonly object gate;
     private Process? process;
     private bool cancelRequested;
@@ -95,6 +215,33 @@ public sealed class LayoutWorkerClient
             // The process has exited or cannot be queried, so zero stands in and the peak kept so
             // far is left as it was.
             return 0;
+        }
+    }
+
+    private static long PeakCommit(Process child)
+    {
+        try
+        {
+            child.Refresh();
+            return child.PeakPagedMemorySize64;
+        }
+        catch (Exception free) when (free is InvalidOperationException or Win32Exception)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>Null once the process can no longer be asked.</summary>
+    private static TimeSpan? CpuTime(Process child)
+    {
+        try
+        {
+            return child.TotalProcessorTime;
+        }
+        catch (Exception free) when (free is InvalidOperationException or Win32Exception
+                                         or NotSupportedException)
+        {
+            return null;
         }
     }
 
