@@ -6,7 +6,8 @@ namespace FastOCR.Pdf;
 /// </summary>
 internal sealed class PdfiumDocument : IDisposable
 {
-    private static readonly object Gate = new();
+    /// <summary>The process-wide PDFium lock; the searchable-PDF writer edits under it too.</summary>
+    internal static readonly object Gate = new();
     private static bool initialized;
 
     private nint handle;
@@ -14,6 +15,9 @@ internal sealed class PdfiumDocument : IDisposable
     private PdfiumDocument(nint handle, int pageCount) => (this.handle, PageCount) = (handle, pageCount);
 
     public int PageCount { get; }
+
+    /// <summary>The FPDF_DOCUMENT handle, for the searchable-PDF writer.</summary>
+    internal nint Handle => handle;
 
     /// <summary>
     /// Opens the file, or returns null with PDFium's error code in <paramref name="status"/>
