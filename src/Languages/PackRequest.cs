@@ -2,4 +2,5 @@ namespace FastOCR.Languages;
 
 /// <summary>A pack the user asked to install.</summary>
 /// <param name="ApiTag">The pack's capability tag (<see cref="LanguagePack.ApiTag"/>).</param>
-public sealed record PackRequest(string ApiTag);
+/// <param name="DisplayName">The pack's name as the user chose it.</param>
+public sealed record PackRequest(string ApiTag, string DisplayName);
