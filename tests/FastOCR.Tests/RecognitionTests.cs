@@ -1,4 +1,7 @@
+using FastOCR.Pdf;
 using FastOCR.Processing;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace FastOCR.Tests;
 
@@ -58,5 +61,71 @@ public sealed class RecognitionTests
         var error = await Assert.ThrowsAsync<ProcessingException>(() =>
             WindowsOcr.RecognizeAsync("ja", 1, 1, 4, new byte[4], CancellationToken.None));
         Assert.Equal(ProcessingErrorKind.LanguagePackMissing, error.Kind);
+    }
+
+    [Fact]
+    public async Task RecognizerReadsTwoLinesOfEnglishWithTheirBoxes()
+    {
+        var directory = Directory.CreateTempSubdirectory("fastocr-ocr-").FullName;
+        try
+        {
+            // 300 DPI: a PDF point is 300 / 72 pixels; the lines' baselines sit 40 and 100 points from the top.
+            var path = Path.Combine(directory, "letter.png");
+            WritePng(path, new TestPdf.Line("Quick brown foxes", 20, 110), new TestPdf.Line("jump over lazy dogs", 20, 50));
+            var image = await DocumentInput.LoadImageAsync(path, CancellationToken.None);
+
+            var page = await WindowsOcr.RecognizeAsync("en-US", image.Width, image.Height, image.Stride, image.Pixels, CancellationToken.None);
+
+            Assert.Equal("Quick brown foxes\njump over lazy dogs", OcrResultText.Of(page));
+            Assert.Equal((image.Width, image.Height), (page.PixelWidth, page.PixelHeight));
+            var quick = page.Lines[0].Words[0].Box;
+            var dogs = page.Lines[1].Words[3].Box;
+            const double Scale = 300 / 72d;
+            Assert.InRange(quick.X, 20 * Scale - 10, 20 * Scale + 10);
+            Assert.InRange(quick.Y + quick.Height, 40 * Scale - 10, 40 * Scale + 10);
+            Assert.InRange(dogs.Y + dogs.Height, 100 * Scale + 10, 100 * Scale + 40); // the descender of g
+            Assert.True(dogs.X > page.Lines[1].Words[2].Box.X + page.Lines[1].Words[2].Box.Width);
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public async Task LanguageSuggestionPicksGermanForGermanText()
+    {
+        var page = Render(
+            new TestPdf.Line("Die Kinder sind mit dem Hund nach Hause gegangen,", 20, 110, 14),
+            new TestPdf.Line("weil es auf der Wiese zu kalt war und der Regen kam.", 20, 50, 14));
+
+        var suggestion = await LanguageSuggestion.SuggestAsync(
+            WindowsOcr.InstalledLanguageTags(), page.Pixels, page.Width, page.Height, page.Stride, null, WindowsOcr.RecognizeAsync);
+
+        Assert.NotNull(suggestion);
+        Assert.Equal((ProbeFamily.Latin, "de-DE"), (suggestion.Family, suggestion.RecognizerTag));
+    }
+
+    /// <summary>A 460 × 150 point page with the given lines, rendered at 300 DPI.</summary>
+    private static RenderedPage Render(params TestPdf.Line[] lines)
+    {
+        var directory = Directory.CreateTempSubdirectory("fastocr-page-").FullName;
+        try
+        {
+            var pdf = TestPdf.Write(directory, "page.pdf", new TestPdf.Page(lines, 460, 150));
+            using var rasterizer = PdfRasterizer.Open(pdf).Document!;
+            return rasterizer.RenderPage(0);
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    private static void WritePng(string path, params TestPdf.Line[] lines)
+    {
+        var page = Render(lines);
+        using var image = Image.LoadPixelData<Bgra32>(page.Pixels, page.Width, page.Height);
+        image.SaveAsPng(path);
     }
 }
