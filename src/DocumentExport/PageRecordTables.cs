@@ -1,4 +1,5 @@
 using FastOCR.DocumentExport.Tables;
+using FastOCR.Pdf;
 
 namespace FastOCR.DocumentExport;
 
@@ -36,8 +37,15 @@ internal static class PageRecordTables
         int width,
         int height,
         int stride,
-        CancellationToken ct = default) =>
-        Records(TableDetection.Detect(bgra, width, height, stride, record.Width, record.Height, Words(record), ct));
+        CancellationToken ct = default)
+    {
+        // An OCR record measures in image pixels, taken as rendered at RenderDpi, while the
+        // detector's thresholds are in points: page and words go over in points, boxes come back.
+        var points = record.Source == RecordSource.Ocr ? 72 / PdfRasterizer.RenderDpi : 1;
+        var words = Words(record).Select(w => w with { X0 = w.X0 * points, Y0 = w.Y0 * points, X1 = w.X1 * points, Y1 = w.Y1 * points }).ToList();
+        return Records(TableDetection.Detect(bgra, width, height, stride, record.Width * points, record.Height * points, words, ct))
+            .Select(t => t with { Box = t.Box.Select(v => PageRecord.Rounded(v / points)).ToArray() }).ToList();
+    }
 
     /// <summary>
     /// Detects tables on a native page. The page is rasterised again here rather than handed

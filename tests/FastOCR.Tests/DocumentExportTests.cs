@@ -1,0 +1,267 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+using FastOCR.DocumentExport;
+using FastOCR.Processing;
+
+namespace FastOCR.Tests;
+
+public sealed class DocumentExportTests : IDisposable
+{
+    private readonly string directory = Directory.CreateTempSubdirectory("fastocr-export-").FullName;
+
+    public void Dispose() => Directory.Delete(directory, recursive: true);
+
+    private readonly StringBuilder pdfText = new();
+
+    private static DocumentExportBuilder Builder() => new() { Language = "en-US" };
+
+    [Theory]
+    [InlineData(ExportFormat.Word, "result.docx")]
+    [InlineData(ExportFormat.Markdown, "result.md")]
+    public void RecognisedImageExportsItsText(ExportFormat format, string file)
+    {
+        var result = OcrJob(("Invoice 2041 for Müller & Söhne", 40), ("Total: *12* items_left [a]", 120));
+
+        var outcome = Builder().Build(format, result);
+
+        Assert.Equal(Path.Combine(result.JobDirectory, file), outcome.Path);
+        Assert.False(outcome.UsedFallback);
+        AssertReadsBack(outcome.Path, File.ReadAllText(result.TextPath));
+    }
+
+    [Theory]
+    [InlineData(ExportFormat.Word, "result.docx")]
+    [InlineData(ExportFormat.Markdown, "result.md")]
+    public void StoredTextPdfExportsItsPages(ExportFormat format, string file)
+    {
+        var result = PdfJob(
+            Text("First page heading", 72, 720) + Text("1. a line that looks like a list", 72, 690),
+            Text("Second page # with <markup> & more", 72, 720));
+
+        var outcome = Builder().Build(format, result);
+
+        Assert.Equal(Path.Combine(result.JobDirectory, file), outcome.Path);
+        AssertReadsBack(outcome.Path, File.ReadAllText(result.TextPath));
+        // The native records are kept for the next export.
+        Assert.True(File.Exists(RecordStore.RecordPath(result.JobDirectory, 1)));
+    }
+
+    [Fact]
+    public void RuledTableComesOutAsATable()
+    {
+        string[][] rows = [["Name", "Qty", "Price"], ["Apple", "3", "1.20"], ["Pear", "5", "0.80"], ["Plum", "7", "2.10"]];
+        var content = new StringBuilder(Text("Fruit prices", 72, 740)).Append("1 w\n");
+        for (var line = 0; line <= rows.Length; line++)
+            content.Append(Invariant($"72 {700 - 30 * line} m 522 {700 - 30 * line} l S\n"));
+        for (var line = 0; line <= 3; line++)
+            content.Append(Invariant($"{72 + 150 * line} 700 m {72 + 150 * line} 580 l S\n"));
+        for (var row = 0; row < rows.Length; row++)
+            for (var column = 0; column < 3; column++)
+                content.Append(Text(rows[row][column], 82 + 150 * column, 680 - 30 * row));
+        var result = PdfJob(content.ToString());
+
+        var word = Builder().Build(ExportFormat.Word, result);
+        var markdown = Builder().Build(ExportFormat.Markdown, result);
+
+        Assert.Equal(12, Encoding.UTF8.GetString(Entry(word.Path, "word/document.xml")).Split("<w:tc>").Length - 1);
+        var table = File.ReadAllText(markdown.Path);
+        Assert.Contains("<table>\n<tr><td>Name</td><td>Qty</td><td>Price</td></tr>\n", table);
+        Assert.Contains("<tr><td>Plum</td><td>7</td><td>2.10</td></tr>\n</table>", table);
+    }
+
+    [Theory]
+    [InlineData(ExportFormat.Markdown, "result-markdown.zip", "assets/page-0001-figure-1.png")]
+    [InlineData(ExportFormat.Word, "result.docx", "word/media/image1.png")]
+    public void PdfPictureGoesIntoTheExport(ExportFormat format, string file, string picture)
+    {
+        var result = PdfJob(Text("A caption under the picture", 72, 380) + "q 200 0 0 150 100 400 cm /Im1 Do Q\n");
+
+        var outcome = Builder().Build(format, result);
+
+        Assert.Equal(Path.Combine(result.JobDirectory, file), outcome.Path);
+        Assert.True(outcome.HasPictures);
+        Assert.NotNull(ComposedAssets.PngSize(Entry(outcome.Path, picture)));
+        AssertReadsBack(outcome.Path, "A caption under the picture");
+        if (format == ExportFormat.Markdown)
+            Assert.StartsWith("<!-- page 1 -->\n\n![Picture on page 1](assets/page-0001-figure-1.png)\n",
+                Encoding.UTF8.GetString(Entry(outcome.Path, "document.md")));
+    }
+
+    [Fact]
+    public void SecondBuildReturnsTheCachedFile()
+    {
+        var result = OcrJob(("Cached words", 40));
+        var first = Builder().Build(ExportFormat.Word, result);
+        // Without its records the job could not be exported again.
+        Directory.Delete(RecordStore.ExportDirectory(result.JobDirectory), recursive: true);
+
+        var second = Builder().Build(ExportFormat.Word, result);
+
+        Assert.Equal(first.Path, second.Path);
+        Assert.Throws<DocumentExportException>(() => Builder().Build(ExportFormat.Markdown, result));
+    }
+
+    [Fact]
+    public void MissingPageRecordFailsTheExport()
+    {
+        var result = OcrJob(("Only one page", 40)) with { PageCount = 2 };
+
+        var error = Assert.Throws<DocumentExportException>(() => Builder().Build(ExportFormat.Markdown, result));
+
+        Assert.Equal(DocumentExportErrorKind.RecordMissing, error.Kind);
+        Assert.Equal(1, error.Page);
+        Assert.Equal("The layout of page 2 is unavailable, so it cannot be exported.", error.Message);
+        Assert.False(File.Exists(Path.Combine(result.JobDirectory, "result.md")));
+    }
+
+    [Fact]
+    public void CancellingStopsTheBuild()
+    {
+        var result = PdfJob(Text("First page", 72, 720), Text("Second page", 72, 720));
+        using var cancellation = new CancellationTokenSource();
+
+        Assert.ThrowsAny<OperationCanceledException>(() => Builder().Build(
+            ExportFormat.Word, result, cancellation.Token, new CancelOnReport(cancellation)));
+
+        Assert.False(File.Exists(RecordStore.RecordPath(result.JobDirectory, 1)));
+        Assert.Empty(Directory.GetFiles(result.JobDirectory, "*.docx"));
+        Assert.Empty(Directory.GetFiles(result.JobDirectory, ".export-*"));
+    }
+
+    /// <summary>Cancels as soon as the first page is reported, on the building thread.</summary>
+    private sealed class CancelOnReport(CancellationTokenSource source) : IProgress<ExportProgress>
+    {
+        public void Report(ExportProgress value) => source.Cancel();
+    }
+
+    [Fact]
+    public void ComposedPageWritesHeadingsCaptionsAndRunningHead()
+    {
+        string[] lines = ["Running head", "Chapter One", "Body text here", "continues below", "Figure 1: a caption"];
+        var record = new PageRecord(0, 612, 792, RecordSource.Native, RecordEngine.PdfPig,
+            lines.Select((text, i) => new RecordLine(i, false, [new RecordWord(i, text, [72, 40 + 30 * i, 400, 60 + 30 * i])])).ToList());
+        var layout = new PageLayout(LayoutKind.Flow, "", lines.Select((_, i) =>
+            (LayoutElement)new LayoutElement.Paragraph(new LayoutParagraph([[i]], "", false))).ToList());
+        var page = new Layout.ComposedPage(0, null,
+        [
+            new Layout.ComposedElement.PageHeader([0], 1), new Layout.ComposedElement.Heading(1, [1]),
+            new Layout.ComposedElement.Paragraph([2, 3]), new Layout.ComposedElement.Caption([4]),
+        ], lines.Select((_, i) => new Layout.LayoutLineRef(i, 0)).ToList());
+        var docx = Path.Combine(directory, "composed.docx");
+        var markdown = Path.Combine(directory, "composed.md");
+
+        var word = ComposedExport.Docx([record], [layout], [page], directory, "de-DE", docx);
+        var text = ComposedExport.Markdown([record], [layout], [page], directory, markdown);
+
+        Assert.Equal((ExportRung.Composed, 1), (word.Rung, word.ComposedPages));
+        Assert.Equal((ExportRung.Composed, 1), (text.Rung, text.ComposedPages));
+        Assert.Contains("Running head", Encoding.UTF8.GetString(Entry(docx, "word/header1.xml")));
+        var body = Encoding.UTF8.GetString(Entry(docx, "word/document.xml"));
+        Assert.Contains("<w:pStyle w:val=\"Heading1\"/>", body);
+        Assert.Contains("<w:pStyle w:val=\"Caption\"/>", body);
+        Assert.DoesNotContain("Running head", body);
+        Assert.Equal("<!-- page 1 -->\n\n# Chapter One\n\nBody text here continues below\n\n*Figure 1: a caption*\n",
+            File.ReadAllText(markdown));
+    }
+
+    /// <summary>Export text equals the expected text, whitespace aside, and the guard accepts the file.</summary>
+    private static void AssertReadsBack(string path, string expected)
+    {
+        var reference = ExportText.WithoutWhitespace(expected);
+        var verdict = Path.GetExtension(path) switch
+        {
+            ".docx" => ExportGuard.CheckDocx(path, reference),
+            ".md" => ExportGuard.CheckMarkdownFile(path, reference),
+            _ => ExportGuard.CheckMarkdownZip(path, reference),
+        };
+        Assert.True(verdict.Ok, verdict.Reason);
+    }
+
+    private static byte[] Entry(string zip, string name)
+    {
+        using var archive = ZipFile.OpenRead(zip);
+        using var stream = archive.GetEntry(name)!.Open();
+        using var memory = new MemoryStream();
+        stream.CopyTo(memory);
+        return memory.ToArray();
+    }
+
+    /// <summary>A recognised one-page image job, written the way recognition writes it.</summary>
+    private ProcessingResult OcrJob(params (string Text, int Y)[] lines)
+    {
+        var job = Directory.CreateDirectory(Path.Combine(directory, "ocr")).FullName;
+        var textLines = lines.Select(line =>
+        {
+            var x = 40.0;
+            var words = new List<OcrWord>();
+            foreach (var text in line.Text.Split(' '))
+            {
+                words.Add(new OcrWord(text, new PixelRect(x, line.Y, 18 * text.Length, 30)));
+                x += 18 * text.Length + 14;
+            }
+            return new TextLine(words, line.Text, false);
+        }).ToList();
+        var white = Enumerable.Repeat((byte)255, 1000 * 800 * 4).ToArray();
+        OcrPageRecords.TryWrite(job, 0, new PageText(1000, 800, textLines), new PageBitmap(white, 1000, 800, 4000, null), 0);
+        var textPath = Path.Combine(job, "result.txt");
+        File.WriteAllText(textPath, string.Join('\n', lines.Select(line => line.Text)));
+        return new ProcessingResult(job, Path.Combine(job, "result.pdf"), textPath, Path.Combine(job, "scan.png"),
+            false, 1, [], false, true, "", false, null);
+    }
+
+    /// <summary>A job over a PDF whose pages all have stored text.</summary>
+    private ProcessingResult PdfJob(params string[] pages)
+    {
+        var job = Directory.CreateDirectory(Path.Combine(directory, "pdf")).FullName;
+        var pdf = Path.Combine(job, "result.pdf");
+        File.WriteAllBytes(pdf, Pdf(pages));
+        var textPath = Path.Combine(job, "result.txt");
+        File.WriteAllText(textPath, pdfText.ToString());
+        return new ProcessingResult(job, pdf, textPath, pdf, true, pages.Length,
+            Enumerable.Range(0, pages.Length).ToList(), true, true, "", false, null);
+    }
+
+    /// <summary>A line of PDF text, also kept as the job's recognised text.</summary>
+    private string Text(string text, double x, double y)
+    {
+        pdfText.Append(text).Append('\n');
+        return Invariant($"BT /F1 12 Tf {x} {y} Td ({text}) Tj ET\n");
+    }
+
+    /// <summary>Letter pages with Helvetica as /F1 and a 64 by 48 gray gradient as /Im1.</summary>
+    private static byte[] Pdf(string[] pages)
+    {
+        var gradient = new byte[64 * 48];
+        for (var i = 0; i < gradient.Length; i++) gradient[i] = (byte)(i % 64 * 4);
+        var objects = new List<string>
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            $"<< /Type /XObject /Subtype /Image /Width 64 /Height 48 /ColorSpace /DeviceGray /BitsPerComponent 8 /Length {gradient.Length} >>\nstream\n{Encoding.Latin1.GetString(gradient)}\nendstream",
+        };
+        var kids = new List<string>();
+        foreach (var page in pages)
+        {
+            objects.Add($"<< /Length {page.Length} >>\nstream\n{page}endstream");
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> /XObject << /Im1 4 0 R >> >> /Contents {objects.Count} 0 R >>");
+            kids.Add($"{objects.Count} 0 R");
+        }
+        objects[1] = $"<< /Type /Pages /Kids [{string.Join(' ', kids)}] /Count {kids.Count} >>";
+        var output = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        foreach (var item in objects)
+        {
+            offsets.Add(output.Length);
+            output.Append($"{offsets.Count} 0 obj\n{item}\nendobj\n");
+        }
+        var xref = output.Length;
+        output.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) output.Append($"{offset:D10} 00000 n \n");
+        output.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(output.ToString());
+    }
+
+    private static string Invariant(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
+}
