@@ -73,6 +73,22 @@ public sealed class DocumentProcessorTests : IDisposable
     }
 
     [Fact]
+    public async Task TheTextLayerFollowsThePageRotation()
+    {
+        var source = ScannedPdf("turned.pdf", TwoLines with { Rotate = 90 });
+
+        var result = await Processor().ProcessAsync(new(source, "en-US"), new Reports(), default);
+
+        // "cat" is drawn from x 120 on the baseline y 200 of the upright 612 × 260 page; /Rotate 90
+        // shows the PDF's x as the distance from the top (260 − 200 = 60) and its y as the left.
+        using var pdf = PdfiumDocument.TryOpen(result.PdfPath, null, out _)!;
+        var chars = pdf.ReadChars(0);
+        var box = chars[string.Concat(chars.Select(c => (char)c.CodePoint)).IndexOf("cat", StringComparison.Ordinal)].Box!;
+        Assert.InRange(box.Right, 56, 64);
+        Assert.InRange(box.Bottom, 116, 126);
+    }
+
+    [Fact]
     public async Task PagesWithTheirOwnTextAreKeptAndNotRecognised()
     {
         var source = TestPdf.Write(directory, "text.pdf", TwoLines, new([new("Second page text", 72, 160)], 612, 260));
@@ -233,15 +249,19 @@ public sealed class DocumentProcessorTests : IDisposable
         var kids = new List<string>();
         foreach (var page in pages)
         {
-            var (pixels, width, height) = Render(page);
+            // A page with /Rotate holds its scan turned back, so that it shows upright.
+            var (pixels, width, height) = Render(page with { Rotate = 0 });
+            if (page.Rotate != 0)
+                (pixels, width, height) = RotationRetry.Rotate(pixels, width, height, width * 4, 360 - page.Rotate);
+            var (pageWidth, pageHeight) = page.Rotate is 90 or 270 ? (page.Height, page.Width) : (page.Width, page.Height);
             var gray = new char[width * height];
             for (int i = 0; i < gray.Length; i++)
                 gray[i] = (char)pixels[i * 4 + 1];
             objects.Add($"<< /Type /XObject /Subtype /Image /Width {width} /Height {height} /ColorSpace /DeviceGray " +
                 $"/BitsPerComponent 8 /Length {gray.Length} >>\nstream\n{new string(gray)}\nendstream");
-            var draw = string.Create(CultureInfo.InvariantCulture, $"q {page.Width} 0 0 {page.Height} 0 0 cm /Im0 Do Q\n");
+            var draw = string.Create(CultureInfo.InvariantCulture, $"q {pageWidth} 0 0 {pageHeight} 0 0 cm /Im0 Do Q\n");
             objects.Add($"<< /Length {draw.Length} >>\nstream\n{draw}endstream");
-            objects.Add(string.Create(CultureInfo.InvariantCulture, $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {page.Width} {page.Height}] ") +
+            objects.Add(string.Create(CultureInfo.InvariantCulture, $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pageWidth} {pageHeight}] /Rotate {page.Rotate} ") +
                 $"/Resources << /XObject << /Im0 {objects.Count - 1} 0 R >> >> /Contents {objects.Count} 0 R >>");
             kids.Add($"{objects.Count} 0 R");
         }
