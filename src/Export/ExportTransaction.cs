@@ -3,7 +3,7 @@ namespace FastOCR.Export;
 /// <summary>
 /// Which completed file an export copies to the destination.
 /// </summary>
-public enum ArtifactKind { Pdf, Text, SearchablePdf = Pdf }
+public enum ArtifactKind { Pdf, Text }
 
 public enum ExportError
 {
