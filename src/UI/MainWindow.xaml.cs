@@ -23,10 +23,12 @@ public partial class MainWindow : Window
     /// <summary>Asks before closing on a result that has not been saved.</summary>
     protected override void OnClosing(CancelEventArgs e)
     {
-        if (model.HasUnsavedResult
-            && !dialogs.Confirm(MainViewModel.LeaveTitle, MainViewModel.LeaveMessage, "Discard and Close"))
+        if (model.HasUnsavedResult)
         {
-            e.Cancel = true;
+            // As for the model's own leave prompt, a running export stops first, so its save
+            // dialog cannot open on top of this one.
+            model.CancelExport();
+            e.Cancel = !dialogs.Confirm(MainViewModel.LeaveTitle, MainViewModel.LeaveMessage, "Discard and Close");
         }
         base.OnClosing(e);
     }
