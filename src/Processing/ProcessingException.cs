@@ -2,7 +2,7 @@ namespace FastOCR.Processing;
 
 /// <summary>Any failure the processor can surface to the view.</summary>
 /// <param name="Kind">What went wrong.</param>
-/// <param name="Page">The 1-based page involved, when there is one.</param>
+/// <param name="Page">The zero-based page involved, when there is one.</param>
 /// <param name="Detail">Extra display detail a kind cannot carry on its own.</param>
 /// <param name="inner">The failure that caused this one, when there is one.</param>
 public sealed class ProcessingException(
