@@ -79,7 +79,7 @@ internal static unsafe partial class PdfiumNative
 
     [LibraryImport(Library)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool FPDF_SaveAsCopy(nint document, FileWrite* fileWrite, uint flags);
+    public static partial bool FPDF_SaveAsCopy(nint document, FileWrite* fileWrite, CULong flags);
 
     [LibraryImport(Library)]
     public static partial int FPDF_GetSignatureCount(nint document);

@@ -60,9 +60,13 @@ internal static partial class PdfiumNative
     [LibraryImport(Library)]
     public static unsafe partial nint FPDFBitmap_CreateEx(int width, int height, int format, void* firstScan, int stride);
 
-    [LibraryImport(Library)]
+    [LibraryImport(Library, EntryPoint = "FPDFBitmap_FillRect")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool FPDFBitmap_FillRect(nint bitmap, int left, int top, int width, int height, uint color);
+    private static partial bool BitmapFillRect(nint bitmap, int left, int top, int width, int height, CULong color);
+
+    /// <summary>The colour is an FPDF_DWORD, a C unsigned long: 4 bytes on Windows, 8 on 64-bit Linux.</summary>
+    public static bool FPDFBitmap_FillRect(nint bitmap, int left, int top, int width, int height, uint color) =>
+        BitmapFillRect(bitmap, left, top, width, height, new CULong(color));
 
     [LibraryImport(Library)]
     public static partial void FPDFBitmap_Destroy(nint bitmap);

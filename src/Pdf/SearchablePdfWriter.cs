@@ -205,7 +205,7 @@ internal static class SearchablePdfWriter
         {
             var writer = new PdfiumNative.FileWrite { Version = 1, WriteBlock = &WriteBlock, Target = GCHandle.ToIntPtr(target) };
             const uint flags = PdfiumNative.FPDF_NO_INCREMENTAL | PdfiumNative.FPDF_REMOVE_SECURITY | PdfiumNative.FPDF_SUBSET_NEW_FONTS;
-            if (!PdfiumNative.FPDF_SaveAsCopy(document, &writer, flags))
+            if (!PdfiumNative.FPDF_SaveAsCopy(document, &writer, new CULong(flags)))
                 throw new PdfProcessingException(PdfFailure.CannotBeRewritten, "PDFium could not save the PDF.", null, null);
         }
         finally { target.Free(); }
