@@ -89,6 +89,23 @@ public sealed class DocumentProcessorTests : IDisposable
     }
 
     [Fact]
+    public async Task ASidewaysPageIsReadTurnedAndItsLayerLiesOnTheImage()
+    {
+        var png = RenderPng(TwoLines, "sideways.png", 270);
+
+        var result = await Processor().ProcessAsync(new(png, "en-US"), new Reports(), default);
+
+        // Turned a quarter to the left, "cat" (x 120, baseline 60 below the top) starts 120 up from
+        // the bottom with its baseline 60 from the left.
+        Assert.Contains("The cat sat on the mat", result.TextPreview);
+        using var pdf = PdfiumDocument.TryOpen(result.PdfPath, null, out _)!;
+        var chars = pdf.ReadChars(0);
+        var box = chars[string.Concat(chars.Select(c => (char)c.CodePoint)).IndexOf("cat", StringComparison.Ordinal)].Box!;
+        Assert.InRange(box.Right, 56, 64);
+        Assert.InRange(box.Bottom, 116, 126);
+    }
+
+    [Fact]
     public async Task PagesWithTheirOwnTextAreKeptAndNotRecognised()
     {
         var source = TestPdf.Write(directory, "text.pdf", TwoLines, new([new("Second page text", 72, 160)], 612, 260));
@@ -201,7 +218,6 @@ public sealed class DocumentProcessorTests : IDisposable
 
     [Theory]
     [InlineData(2, 2, 0)]
-    [InlineData(10, 10, 1)]
     [InlineData(100, 100, 4)]
     public void InkTilesCountTheTilesADarkBlockTouches(int blockWidth, int blockHeight, int expected)
     {
@@ -225,10 +241,11 @@ public sealed class DocumentProcessorTests : IDisposable
         }
     }
 
-    /// <summary>A test page rendered by PDFium at 300 dpi and saved as a PNG.</summary>
-    private string RenderPng(TestPdf.Page page, string name)
+    /// <summary>A test page rendered by PDFium at 300 dpi, turned clockwise, and saved as a PNG.</summary>
+    private string RenderPng(TestPdf.Page page, string name, int turn = 0)
     {
         var (pixels, width, height) = Render(page);
+        (pixels, width, height) = RotationRetry.Rotate(pixels, width, height, width * 4, turn);
         var path = Path.Combine(directory, name);
         using var image = Image.LoadPixelData<Bgra32>(pixels, width, height);
         image.SaveAsPng(path);

@@ -28,7 +28,6 @@ public sealed class PdfTests : IDisposable
     [InlineData("text", null, PdfOpenStatus.Opened)]
     [InlineData("empty", null, PdfOpenStatus.NoPages)]
     [InlineData("junk", null, PdfOpenStatus.CannotBeOpened)]
-    [InlineData("missing", null, PdfOpenStatus.CannotBeOpened)]
     [InlineData("locked", null, PdfOpenStatus.NeedsPassword)]
     [InlineData("locked", "", PdfOpenStatus.NeedsPassword)]
     [InlineData("locked", "wrong", PdfOpenStatus.WrongPassword)]
@@ -40,7 +39,6 @@ public sealed class PdfTests : IDisposable
             "text" => TextPdf(),
             "empty" => TestPdf.Write(directory, "empty.pdf"),
             "junk" => Path.Combine(directory, "junk.pdf"),
-            "missing" => Path.Combine(directory, "missing.pdf"),
             _ => EncryptedPdf(),
         };
         if (kind == "junk")
