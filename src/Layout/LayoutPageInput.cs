@@ -119,7 +119,7 @@ public static class LayoutPageInput
             joined.Write(input.Json, 0, input.Json.Length - 1);
             Write(joined, ",\"regions\":");
             joined.Write(UsableRegions(regions[page], layouts[page]) ?? "null"u8);
-            Write(joined, "}}");
+            Write(joined, "}");
             included.Add(page);
             pagesInput.Add(input);
         }

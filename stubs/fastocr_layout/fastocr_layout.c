@@ -196,13 +196,12 @@ static int number(const cJSON *object, const char *key, int otherwise)
     return cJSON_IsNumber(item) ? item->valueint : otherwise;
 }
 
-/* Composes one page/1 (with its regions member) into elements/1. */
-static cJSON *compose_page(const cJSON *page, groups *known)
+/* Composes one page/1 with its regions/1 (or null) into elements/1. */
+static cJSON *compose_page(const cJSON *page, const cJSON *regions_doc, groups *known)
 {
     int page_number = number(page, "page", 0);
     const cJSON *lines = cJSON_GetObjectItemCaseSensitive(page, "lines");
     const cJSON *blocks = cJSON_GetObjectItemCaseSensitive(page, "blocks");
-    const cJSON *regions_doc = cJSON_GetObjectItemCaseSensitive(page, "regions");
     const cJSON *regions = cJSON_GetObjectItemCaseSensitive(regions_doc, "regions");
     int line_count = cJSON_GetArraySize(lines), region_count = cJSON_IsArray(regions) ? cJSON_GetArraySize(regions) : 0;
 
@@ -373,7 +372,8 @@ int fastocr_layout_compose(const uint8_t *document_json, size_t length, char **o
     const cJSON *page;
     cJSON_ArrayForEach(page, pages)
     {
-        cJSON_AddItemToArray(out, compose_page(cJSON_GetObjectItemCaseSensitive(page, "page"), &known));
+        cJSON_AddItemToArray(out, compose_page(cJSON_GetObjectItemCaseSensitive(page, "page"),
+                                               cJSON_GetObjectItemCaseSensitive(page, "regions"), &known));
     }
     for (int i = 0; i < known.count; i++)
         free(known.texts[i]);
