@@ -103,6 +103,15 @@ public sealed class LayoutTests : IDisposable
         }
     }
 
+    [Fact]
+    public void BundledManifestIsEmbeddedAndBesideTheProgram()
+    {
+        var embedded = ModelStoreOptions.Live(enabled: true).Manifest;
+
+        Assert.Equal("https", embedded.WeightsUrl.Scheme);
+        Assert.Equal(LayoutExportSupport.StateFor(embedded.WeightsSha256), LayoutExportSupport.BundledManifestState());
+    }
+
     private static string Read(ZipArchive archive, string name)
     {
         using var reader = new StreamReader(archive.GetEntry(name)!.Open());
