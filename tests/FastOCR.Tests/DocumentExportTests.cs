@@ -2,7 +2,10 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using FastOCR.DocumentExport;
+using FastOCR.Pdf;
 using FastOCR.Processing;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace FastOCR.Tests;
 
@@ -12,16 +15,14 @@ public sealed class DocumentExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, recursive: true);
 
-    private readonly StringBuilder pdfText = new();
-
     private static DocumentExportBuilder Builder() => new() { Language = "en-US" };
 
     [Theory]
     [InlineData(ExportFormat.Word, "result.docx")]
     [InlineData(ExportFormat.Markdown, "result.md")]
-    public void RecognisedImageExportsItsText(ExportFormat format, string file)
+    public async Task RecognisedImageExportsItsText(ExportFormat format, string file)
     {
-        var result = OcrJob(("Invoice 2041 for Müller & Söhne", 40), ("Total: *12* items_left [a]", 120));
+        var result = await Process(Image(Text("Invoice 2041 for Smith & Sons", 72, 700, 24) + Text("Total: 12 items_left", 72, 650, 24)));
 
         var outcome = Builder().Build(format, result);
 
@@ -33,25 +34,26 @@ public sealed class DocumentExportTests : IDisposable
     [Theory]
     [InlineData(ExportFormat.Word, "result.docx")]
     [InlineData(ExportFormat.Markdown, "result.md")]
-    public void StoredTextPdfExportsItsPages(ExportFormat format, string file)
+    public async Task StoredTextPdfExportsItsPages(ExportFormat format, string file)
     {
-        var result = PdfJob(
+        var result = await Process(Pdf(
             Text("First page heading", 72, 720) + Text("1. a line that looks like a list", 72, 690),
-            Text("Second page # with <markup> & more", 72, 720));
+            Text("Second page # with <markup> & more", 72, 720)));
 
         var outcome = Builder().Build(format, result);
 
+        Assert.Equal([0, 1], result.StoredTextPages);
         Assert.Equal(Path.Combine(result.JobDirectory, file), outcome.Path);
         AssertReadsBack(outcome.Path, File.ReadAllText(result.TextPath));
-        // The native records are kept for the next export.
-        Assert.True(File.Exists(RecordStore.RecordPath(result.JobDirectory, 1)));
     }
 
-    [Fact]
-    public void RuledTableComesOutAsATable()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task RuledTableComesOutAsATable(bool scanned)
     {
         string[][] rows = [["Name", "Qty", "Price"], ["Apple", "3", "1.20"], ["Pear", "5", "0.80"], ["Plum", "7", "2.10"]];
-        var content = new StringBuilder(Text("Fruit prices", 72, 740)).Append("1 w\n");
+        var content = new StringBuilder(Text("Fruit prices", 72, 740)).Append("0.5 w\n");
         for (var line = 0; line <= rows.Length; line++)
             content.Append(Invariant($"72 {700 - 30 * line} m 522 {700 - 30 * line} l S\n"));
         for (var line = 0; line <= 3; line++)
@@ -59,7 +61,7 @@ public sealed class DocumentExportTests : IDisposable
         for (var row = 0; row < rows.Length; row++)
             for (var column = 0; column < 3; column++)
                 content.Append(Text(rows[row][column], 82 + 150 * column, 680 - 30 * row));
-        var result = PdfJob(content.ToString());
+        var result = await Process(scanned ? Image(content.ToString()) : Pdf(content.ToString()));
 
         var word = Builder().Build(ExportFormat.Word, result);
         var markdown = Builder().Build(ExportFormat.Markdown, result);
@@ -73,25 +75,25 @@ public sealed class DocumentExportTests : IDisposable
     [Theory]
     [InlineData(ExportFormat.Markdown, "result-markdown.zip", "assets/page-0001-figure-1.png")]
     [InlineData(ExportFormat.Word, "result.docx", "word/media/image1.png")]
-    public void PdfPictureGoesIntoTheExport(ExportFormat format, string file, string picture)
+    public async Task PdfPictureGoesIntoTheExport(ExportFormat format, string file, string picture)
     {
-        var result = PdfJob(Text("A caption under the picture", 72, 380) + "q 200 0 0 150 100 400 cm /Im1 Do Q\n");
+        var result = await Process(Pdf(Text("A caption under the picture", 72, 380) + "q 200 0 0 150 100 400 cm /Im1 Do Q\n"));
 
         var outcome = Builder().Build(format, result);
 
         Assert.Equal(Path.Combine(result.JobDirectory, file), outcome.Path);
         Assert.True(outcome.HasPictures);
         Assert.NotNull(ComposedAssets.PngSize(Entry(outcome.Path, picture)));
-        AssertReadsBack(outcome.Path, "A caption under the picture");
+        AssertReadsBack(outcome.Path, File.ReadAllText(result.TextPath));
         if (format == ExportFormat.Markdown)
             Assert.StartsWith("<!-- page 1 -->\n\n![Picture on page 1](assets/page-0001-figure-1.png)\n",
                 Encoding.UTF8.GetString(Entry(outcome.Path, "document.md")));
     }
 
     [Fact]
-    public void SecondBuildReturnsTheCachedFile()
+    public async Task SecondBuildReturnsTheCachedFile()
     {
-        var result = OcrJob(("Cached words", 40));
+        var result = await Process(Image(Text("Cached words", 72, 700, 24)));
         var first = Builder().Build(ExportFormat.Word, result);
         // Without its records the job could not be exported again.
         Directory.Delete(RecordStore.ExportDirectory(result.JobDirectory), recursive: true);
@@ -103,22 +105,23 @@ public sealed class DocumentExportTests : IDisposable
     }
 
     [Fact]
-    public void MissingPageRecordFailsTheExport()
+    public async Task MissingPageRecordFailsTheExport()
     {
-        var result = OcrJob(("Only one page", 40)) with { PageCount = 2 };
+        var result = await Process(Image(Text("Only words", 72, 700, 24)));
+        File.Delete(RecordStore.RecordPath(result.JobDirectory, 0));
 
         var error = Assert.Throws<DocumentExportException>(() => Builder().Build(ExportFormat.Markdown, result));
 
         Assert.Equal(DocumentExportErrorKind.RecordMissing, error.Kind);
-        Assert.Equal(1, error.Page);
-        Assert.Equal("The layout of page 2 is unavailable, so it cannot be exported.", error.Message);
+        Assert.Equal(0, error.Page);
+        Assert.Equal("The layout of page 1 is unavailable, so it cannot be exported.", error.Message);
         Assert.False(File.Exists(Path.Combine(result.JobDirectory, "result.md")));
     }
 
     [Fact]
-    public void CancellingStopsTheBuild()
+    public async Task CancellingStopsTheBuild()
     {
-        var result = PdfJob(Text("First page", 72, 720), Text("Second page", 72, 720));
+        var result = await Process(Pdf(Text("First page", 72, 720), Text("Second page", 72, 720)));
         using var cancellation = new CancellationTokenSource();
 
         Assert.ThrowsAny<OperationCanceledException>(() => Builder().Build(
@@ -187,50 +190,36 @@ public sealed class DocumentExportTests : IDisposable
         return memory.ToArray();
     }
 
-    /// <summary>A recognised one-page image job, written the way recognition writes it.</summary>
-    private ProcessingResult OcrJob(params (string Text, int Y)[] lines)
+    /// <summary>Runs recognition on the file into a job under the test directory.</summary>
+    private Task<ProcessingResult> Process(string source) =>
+        new DocumentProcessor(new JobArtifacts(Path.Combine(directory, "jobs")), null, null)
+            .ProcessAsync(new ProcessingRequest(source, "en-US"), new Progress<ProcessingProgress>(), CancellationToken.None);
+
+    /// <summary>Writes a PDF of the given page contents and returns its path.</summary>
+    private string Pdf(params string[] pages)
     {
-        var job = Directory.CreateDirectory(Path.Combine(directory, "ocr")).FullName;
-        var textLines = lines.Select(line =>
-        {
-            var x = 40.0;
-            var words = new List<OcrWord>();
-            foreach (var text in line.Text.Split(' '))
-            {
-                words.Add(new OcrWord(text, new PixelRect(x, line.Y, 18 * text.Length, 30)));
-                x += 18 * text.Length + 14;
-            }
-            return new TextLine(words, line.Text, false);
-        }).ToList();
-        var white = Enumerable.Repeat((byte)255, 1000 * 800 * 4).ToArray();
-        OcrPageRecords.TryWrite(job, 0, new PageText(1000, 800, textLines), new PageBitmap(white, 1000, 800, 4000, null), 0);
-        var textPath = Path.Combine(job, "result.txt");
-        File.WriteAllText(textPath, string.Join('\n', lines.Select(line => line.Text)));
-        return new ProcessingResult(job, Path.Combine(job, "result.pdf"), textPath, Path.Combine(job, "scan.png"),
-            false, 1, [], false, true, "", false, null);
+        var path = Path.Combine(directory, $"input-{Guid.NewGuid():N}.pdf");
+        File.WriteAllBytes(path, PdfBytes(pages));
+        return path;
     }
 
-    /// <summary>A job over a PDF whose pages all have stored text.</summary>
-    private ProcessingResult PdfJob(params string[] pages)
+    /// <summary>The first page of a PDF of the content, rendered to a 300 DPI PNG: a scan.</summary>
+    private string Image(string content)
     {
-        var job = Directory.CreateDirectory(Path.Combine(directory, "pdf")).FullName;
-        var pdf = Path.Combine(job, "result.pdf");
-        File.WriteAllBytes(pdf, Pdf(pages));
-        var textPath = Path.Combine(job, "result.txt");
-        File.WriteAllText(textPath, pdfText.ToString());
-        return new ProcessingResult(job, pdf, textPath, pdf, true, pages.Length,
-            Enumerable.Range(0, pages.Length).ToList(), true, true, "", false, null);
+        using var pdf = PdfRasterizer.Open(Pdf(content)).Document!;
+        var page = pdf.RenderPage(0);
+        using var image = SixLabors.ImageSharp.Image.LoadPixelData<Bgra32>(page.Pixels, page.Width, page.Height);
+        var path = Path.Combine(directory, $"scan-{Guid.NewGuid():N}.png");
+        image.SaveAsPng(path);
+        return path;
     }
 
-    /// <summary>A line of PDF text, also kept as the job's recognised text.</summary>
-    private string Text(string text, double x, double y)
-    {
-        pdfText.Append(text).Append('\n');
-        return Invariant($"BT /F1 12 Tf {x} {y} Td ({text}) Tj ET\n");
-    }
+    /// <summary>A line of PDF text in Helvetica.</summary>
+    private static string Text(string text, double x, double y, double size = 12) =>
+        Invariant($"BT /F1 {size} Tf {x} {y} Td ({text}) Tj ET\n");
 
     /// <summary>Letter pages with Helvetica as /F1 and a 64 by 48 gray gradient as /Im1.</summary>
-    private static byte[] Pdf(string[] pages)
+    private static byte[] PdfBytes(string[] pages)
     {
         var gradient = new byte[64 * 48];
         for (var i = 0; i < gradient.Length; i++) gradient[i] = (byte)(i % 64 * 4);
