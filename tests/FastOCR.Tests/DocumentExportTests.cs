@@ -91,6 +91,23 @@ public sealed class DocumentExportTests : IDisposable
     }
 
     [Fact]
+    public async Task LockedResultPdfNeedsThePassword()
+    {
+        var locked = Path.Combine(directory, "locked.pdf");
+        using (var qpdf = System.Diagnostics.Process.Start("qpdf",
+            ["--encrypt", "secret", "owner", "256", "--", Pdf(Text("Locked words", 72, 720)), locked]))
+            await qpdf.WaitForExitAsync();
+        var result = await Process(locked, "secret");
+
+        var error = Assert.Throws<DocumentExportException>(() => Builder().Build(ExportFormat.Markdown, result));
+        var outcome = new DocumentExportBuilder { Language = "en-US", Password = "secret" }.Build(ExportFormat.Markdown, result);
+
+        Assert.True(result.PdfIsUnchangedCopy);
+        Assert.Equal(DocumentExportErrorKind.PdfLocked, error.Kind);
+        AssertReadsBack(outcome.Path, "Locked words");
+    }
+
+    [Fact]
     public async Task SecondBuildReturnsTheCachedFile()
     {
         var result = await Process(Image(Text("Cached words", 72, 700, 24)));
@@ -191,9 +208,9 @@ public sealed class DocumentExportTests : IDisposable
     }
 
     /// <summary>Runs recognition on the file into a job under the test directory.</summary>
-    private Task<ProcessingResult> Process(string source) =>
+    private Task<ProcessingResult> Process(string source, string? password = null) =>
         new DocumentProcessor(new JobArtifacts(Path.Combine(directory, "jobs")), null, null)
-            .ProcessAsync(new ProcessingRequest(source, "en-US"), new Progress<ProcessingProgress>(), CancellationToken.None);
+            .ProcessAsync(new ProcessingRequest(source, "en-US", password), new Progress<ProcessingProgress>(), CancellationToken.None);
 
     /// <summary>Writes a PDF of the given page contents and returns its path.</summary>
     private string Pdf(params string[] pages)
