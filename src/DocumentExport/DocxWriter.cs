@@ -35,7 +35,6 @@ internal sealed class DocxWriter
     private readonly List<(string Id, string Part, FigureRecord? Figure, byte[]? Data)> media = [];
     private readonly Dictionary<string, string> mediaByAsset = [];
     private int pages;
-    private int drawings;
 
     public DocxWriter(string? language) => this.language = language;
 
@@ -302,8 +301,7 @@ internal sealed class DocxWriter
         var scale = Math.Min(1, Math.Min(TextWidthEmu / (double)Math.Max(cx, 1), TextHeightEmu / (double)Math.Max(cy, 1)));
         cx = Math.Max(1, (long)(cx * scale));
         cy = Math.Max(1, (long)(cy * scale));
-        var number = ++drawings;
-        PictureCount++;
+        var number = ++PictureCount;
         body.Append(
             "<w:p><w:r><w:drawing><wp:inline distT=\"0\" distB=\"0\" distL=\"0\" distR=\"0\">" +
             $"<wp:extent cx=\"{cx}\" cy=\"{cy}\"/>" +
