@@ -15,7 +15,11 @@ public sealed class DocumentExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, recursive: true);
 
-    private static DocumentExportBuilder Builder() => new() { Language = "en-US" };
+    /// <summary>The builder as BuilderDocumentExporter makes it when no layout model is installed.</summary>
+    private static DocumentExportBuilder Builder(string? password = null) => new()
+    {
+        Language = "en-US", Password = password, LayoutManifestState = Layout.LayoutExportSupport.BundledManifestState(),
+    };
 
     [Theory]
     [InlineData(ExportFormat.Word, "result.docx")]
@@ -100,7 +104,7 @@ public sealed class DocumentExportTests : IDisposable
         var result = await Process(locked, "secret");
 
         var error = Assert.Throws<DocumentExportException>(() => Builder().Build(ExportFormat.Markdown, result));
-        var outcome = new DocumentExportBuilder { Language = "en-US", Password = "secret" }.Build(ExportFormat.Markdown, result);
+        var outcome = Builder("secret").Build(ExportFormat.Markdown, result);
 
         Assert.True(result.PdfIsUnchangedCopy);
         Assert.Equal(DocumentExportErrorKind.PdfLocked, error.Kind);
