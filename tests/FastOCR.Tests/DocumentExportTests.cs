@@ -189,6 +189,32 @@ public sealed class DocumentExportTests : IDisposable
             File.ReadAllText(markdown));
     }
 
+    [Fact]
+    public void SpannedCellsKeepTheirSpans()
+    {
+        string[] texts = ["Tall", "B", "C", "Wide"];
+        var record = new PageRecord(0, 612, 792, RecordSource.Native, RecordEngine.PdfPig,
+            [new RecordLine(0, false, texts.Select((text, i) => new RecordWord(i, text, [72 + 50 * i, 40, 110 + 50 * i, 60])).ToList())])
+        {
+            Tables = [new TableRecord([72, 30, 300, 120], 3, 2, [400, 600],
+                [new(0, 0, 2, 1, [0]), new(0, 1, 1, 1, [1]), new(1, 1, 1, 1, [2]), new(2, 0, 1, 2, [3])])],
+        };
+        var layout = new PageLayout(LayoutKind.Lines, "", [new LayoutElement.Table(0)]);
+        var docx = Path.Combine(directory, "spans.docx");
+        var markdown = Path.Combine(directory, "spans.md");
+
+        var word = ComposedExport.Docx([record], [layout], null, directory, "en-US", docx);
+        var text = ComposedExport.Markdown([record], [layout], null, directory, markdown);
+
+        Assert.Equal((ExportRung.Layout, ExportRung.Layout), (word.Rung, text.Rung));
+        var rows = Encoding.UTF8.GetString(Entry(docx, "word/document.xml")).Split("<w:tr>")[1..];
+        Assert.Contains("<w:vMerge w:val=\"restart\"/>", rows[0]);
+        Assert.Contains("<w:vMerge/></w:tcPr><w:p/>", rows[1]);
+        Assert.Contains("<w:tcW w:w=\"9360\" w:type=\"dxa\"/><w:gridSpan w:val=\"2\"/>", rows[2]);
+        Assert.Contains("<table>\n<tr><td rowspan=\"2\">Tall</td><td>B</td></tr>\n<tr><td>C</td></tr>\n" +
+            "<tr><td colspan=\"2\">Wide</td></tr>\n</table>", File.ReadAllText(markdown));
+    }
+
     /// <summary>Export text equals the expected text, whitespace aside, and the guard accepts the file.</summary>
     private static void AssertReadsBack(string path, string expected)
     {
