@@ -209,7 +209,7 @@ public sealed class AddLanguagesViewModel : ViewModelBase
         clock.Restart();
         Phase = AddLanguagesPhase.Installing;
 
-        var requests = chosen.Select(row => new PackRequest(row.Pack.ApiTag, row.Pack.DisplayName)).ToList();
+        var requests = chosen.Select(row => new PackRequest(row.Pack.ApiTag)).ToList();
         var progress = new PostedProgress(context, update => Apply(chosen, update));
         var result = await installer.InstallAsync(requests, progress, source.Token);
         cancellation = null;

@@ -113,7 +113,7 @@ public sealed class PackInstallerTests
 
         public Task<PackInstallResult> InstallAsync(CancellationToken cancellationToken, params string[] tags) =>
             new PackInstaller(this, this, this, this, this, Timeout)
-                .InstallAsync(tags.Select(t => new PackRequest(t, t)).ToList(), this, cancellationToken);
+                .InstallAsync(tags.Select(t => new PackRequest(t)).ToList(), this, cancellationToken);
 
         public IElevatedRun Start(string fileName, string arguments)
         {
