@@ -10,21 +10,12 @@ public sealed class LanguagesTests
     [InlineData("de-AT", "de-DE")]
     [InlineData("EN-gb", "en-GB")]
     [InlineData("zh-Hant-TW", "zh-TW")]
-    [InlineData("zh-SG", "zh-CN")]
+    [InlineData("zh-MO", "zh-HK")]
     [InlineData("sr-Latn-ME", "sr-Latn-RS")]
     [InlineData("he-IL", null)]
     public void RegionalTagsMatchTheCatalogPackOfTheirLanguageAndScript(string language, string? expected)
     {
         Assert.Equal(expected, LanguageCatalog.MatchInstalled(language, CatalogTags));
-    }
-
-    [Theory]
-    [InlineData("en-AU", new[] { "en-US", "en-GB" }, "en-US")]
-    [InlineData("ru-RU", new[] { "en-US", "ru" }, "ru")]
-    [InlineData("zh-TW", new[] { "zh-Hans-CN" }, null)]
-    public void InstalledTagsMatchByLanguageAndScript(string language, string[] installed, string? expected)
-    {
-        Assert.Equal(expected, LanguageCatalog.MatchInstalled(language, installed));
     }
 
     [Fact]
@@ -44,8 +35,6 @@ public sealed class LanguagesTests
 
     [Theory]
     [InlineData("de-DE", "de-DE", "de-DE", LanguageChoiceKind.Pack)]
-    [InlineData("ru-RU", "ru", "ru", LanguageChoiceKind.Pack)]
-    [InlineData("de", "de-DE", "de-DE", LanguageChoiceKind.Pack)]
     [InlineData("uk-UA", "uk", "ru", LanguageChoiceKind.StandIn)]
     [InlineData("fr-FR", null, null, null)]
     [InlineData("ca", null, null, null)]

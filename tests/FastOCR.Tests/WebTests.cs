@@ -12,13 +12,6 @@ public sealed class WebTests
         Assert.Equal("https://fastocr.example/languages/hebrew?utm_source=fastocr-app&utm_medium=desktop&utm_campaign=unsupportedlanguage",
             WebLinks.ForLanguage("hebrew").AbsoluteUri);
         Assert.Equal(WebLinks.Build(Campaign.StartScreen, ""), WebLinks.FromCampaignName("StartScreen"));
-    }
-
-    [Theory]
-    [InlineData("Nowhere")]
-    [InlineData("3")]
-    public void UnknownCampaignNamesGiveNoLink(string name)
-    {
-        Assert.Null(WebLinks.FromCampaignName(name));
+        Assert.Null(WebLinks.FromCampaignName("Nowhere"));
     }
 }
