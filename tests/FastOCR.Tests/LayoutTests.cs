@@ -31,8 +31,6 @@ public sealed class LayoutTests : IDisposable
 
         Assert.Equal("", Encoding.UTF8.GetString(error.ToArray()));
         Assert.Equal(0, code);
-
-        Assert.Equal(0, code);
         // Page 1 is not in the one-page result: it fails on its own line, and the run goes on.
         Assert.Equal("{\"ok\":true,\"page\":0}\n{\"error\":\"page is not in result.pdf\",\"page\":1}\n",
             Encoding.UTF8.GetString(output.ToArray()));
@@ -55,6 +53,27 @@ public sealed class LayoutTests : IDisposable
         Assert.Equal(LayoutWorker.ExitWeightsMismatch, code);
         Assert.Equal(0, output.Length);
         Assert.False(File.Exists(RecordStore.RegionsPath(result.JobDirectory, 0)));
+    }
+
+    [Theory]
+    [InlineData("echo 'weights sha256 differs' >&2; exit 3", null, "weights sha256 differs", true)]
+    [InlineData("exec sleep 30", 500, "timed out", false)]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void ClientFailsThePagesTheWorkerNeverReported(string rest, int? timeoutMs, string reason, bool weightsInvalid)
+    {
+        // The worker process: drains its input, answers page 0, then ends as the case says.
+        var worker = Path.Combine(directory, "worker.sh");
+        File.WriteAllText(worker, "#!/bin/sh\ncat >/dev/null\necho '{\"ok\":true,\"page\":0}'\n" + rest + "\n");
+        File.SetUnixFileMode(worker, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var progress = new List<(int, int)>();
+
+        var outcome = new LayoutWorkerClient(worker).Run(new LayoutWorkerJob(directory, "heron.json", "model.onnx", [0, 1]),
+            timeoutMs is { } ms ? TimeSpan.FromMilliseconds(ms) : null, (done, total) => progress.Add((done, total)));
+
+        Assert.True(outcome.Succeeded(0));
+        Assert.Equal(reason, outcome.Failed[1]);
+        Assert.Equal(weightsInvalid, outcome.WeightsInvalid);
+        Assert.Equal([(1, 2)], progress);
     }
 
     [Theory]
