@@ -95,8 +95,9 @@ public sealed class ModelStoreTests : IDisposable
                     using var client = listener.AcceptTcpClient();
                     using var stream = client.GetStream();
                     var head = new StringBuilder();
-                    while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
-                        head.Append((char)stream.ReadByte());
+                    for (int next; !head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal)
+                        && (next = stream.ReadByte()) >= 0;)
+                        head.Append((char)next);
                     var range = Regex.Match(head.ToString(), @"Range: bytes=(\d+)-", RegexOptions.IgnoreCase);
                     int? from = range.Success ? int.Parse(range.Groups[1].Value) : null;
                     var request = Ranges.Count;
@@ -111,7 +112,9 @@ public sealed class ModelStoreTests : IDisposable
                     stream.Write(data, offset, count);
                 }
             }
-            catch (Exception error) when (error is SocketException or ObjectDisposedException or IOException)
+            // Stopping the listener ends the loop: Accept then throws, as a socket or "not listening" error.
+            catch (Exception error) when (error is SocketException or ObjectDisposedException or IOException
+                or InvalidOperationException)
             {
             }
         }
