@@ -81,11 +81,7 @@ public sealed class DocumentProcessorTests : IDisposable
 
         // "cat" is drawn from x 120 on the baseline y 200 of the upright 612 × 260 page; /Rotate 90
         // shows the PDF's x as the distance from the top (260 − 200 = 60) and its y as the left.
-        using var pdf = PdfiumDocument.TryOpen(result.PdfPath, null, out _)!;
-        var chars = pdf.ReadChars(0);
-        var box = chars[string.Concat(chars.Select(c => (char)c.CodePoint)).IndexOf("cat", StringComparison.Ordinal)].Box!;
-        Assert.InRange(box.Right, 56, 64);
-        Assert.InRange(box.Bottom, 116, 126);
+        AssertCatLiesAt60By120(result);
     }
 
     [Fact]
@@ -98,6 +94,12 @@ public sealed class DocumentProcessorTests : IDisposable
         // Turned a quarter to the left, "cat" (x 120, baseline 60 below the top) starts 120 up from
         // the bottom with its baseline 60 from the left.
         Assert.Contains("The cat sat on the mat", result.TextPreview);
+        AssertCatLiesAt60By120(result);
+    }
+
+    /// <summary>The text layer's "cat" on the result's first page lies 60 from the left and 120 up.</summary>
+    private static void AssertCatLiesAt60By120(ProcessingResult result)
+    {
         using var pdf = PdfiumDocument.TryOpen(result.PdfPath, null, out _)!;
         var chars = pdf.ReadChars(0);
         var box = chars[string.Concat(chars.Select(c => (char)c.CodePoint)).IndexOf("cat", StringComparison.Ordinal)].Box!;
