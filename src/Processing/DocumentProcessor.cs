@@ -157,9 +157,12 @@ public sealed class DocumentProcessor : IDocumentProcessor
             var retry = await RotationRetry.RunAsync(recognize, tag, bitmap, read, ct);
             if (retry.Rotation != 0)
             {
-                rotation = retry.Rotation;
-                upright = Upright(retry.Page, tag);
-                analysis = BadResultRules.Analyse(upright.Text, tag, inkTiles);
+                // A turned reading is kept only when it no longer reads badly; else the page
+                // stays as read, and the language probes see it upright.
+                var turned = Upright(retry.Page, tag);
+                var turnedAnalysis = BadResultRules.Analyse(turned.Text, tag, inkTiles);
+                if (!turnedAnalysis.IsFlagged)
+                    (rotation, upright, analysis) = (retry.Rotation, turned, turnedAnalysis);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using FastOCR.DocumentExport;
 using FastOCR.Pdf;
 using FastOCR.Processing;
 using SixLabors.ImageSharp;
@@ -95,6 +96,28 @@ public sealed class DocumentProcessorTests : IDisposable
         // the bottom with its baseline 60 from the left.
         Assert.Contains("The cat sat on the mat", result.TextPreview);
         AssertCatLiesAt60By120(result);
+    }
+
+    [Fact]
+    public async Task APageThatReadsBadlyAtEveryTurnIsKeptUpright()
+    {
+        // The upright reading is mixed junk; every turned one is other junk that scores higher but
+        // still reads badly (ten words, none of them common).
+        var png = RenderPng(TwoLines, "other-script.png");
+        int calls = 0;
+        OcrRecognizer recognize = (tag, width, height, stride, pixels, ct) =>
+        {
+            var text = calls++ == 0 ? "Xq7Bz kR4pW mZ9tQ vL2xN Gh5Jk" : "brom kelt vasp drune holk trisp wendo gralt fune pesk";
+            var words = text.Split(' ').Select((word, i) => new OcrWord(word, new PixelRect(100 + i * 200, 100, 150, 50))).ToList();
+            return Task.FromResult(new OcrPageResult(tag, width, height, null, [new OcrLine(words)]));
+        };
+
+        var result = await new DocumentProcessor(new JobArtifacts(Root), recognize, () => ["en-US"])
+            .ProcessAsync(new(png, "en-US"), new Reports(), default);
+
+        Assert.Equal(0, RecordStore.Read(result.JobDirectory, 0).Rotation);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(result.PdfPath);
+        Assert.Contains(pdf.GetPage(1).GetWords(), word => word.Text == "Xq7Bz");
     }
 
     /// <summary>The text layer's "cat" on the result's first page lies 60 from the left and 120 up.</summary>
