@@ -113,9 +113,8 @@ public static class LayoutPageInput
             }
 
             Write(joined, $"{{\"page\":");
-            // Drops the page Json's closing brace so the regions can be appended inside the same
-            // object; this relies on Build's output ending in exactly one byte, "}", with no
-            // trailing whitespace.
+            // Drops the newline that ends Build's output, so the regions follow the page inside
+            // the same wrapper object.
             joined.Write(input.Json, 0, input.Json.Length - 1);
             Write(joined, ",\"regions\":");
             joined.Write(UsableRegions(regions[page], layouts[page]) ?? "null"u8);

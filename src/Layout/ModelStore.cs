@@ -87,8 +87,7 @@ public sealed class ModelStore
             if (worker is not null)
                 return;
 
-            // Ready is set without firing Changed; Run then sees Ready and publishes it through
-            // SetStatus.
+            // Ready is set without firing Changed; Run then sees Ready and announces it.
             if (HasValidMarker())
                 status = new ModelStatus(ModelState.Ready);
 
@@ -105,16 +104,18 @@ public sealed class ModelStore
 
     /// <summary>
     /// Invalidate the current model — deletes the marker and model file, resets status to
-    /// not started and starts again. If a download is already running, the request is ignored.
+    /// not started and starts again. If a download or the check of an existing file is already
+    /// running, the request is ignored.
     /// </summary>
     public void Invalidate()
     {
         Thread? run;
         lock (gate)
         {
-            // If a download is already running, ignore the invalidate request — the user is
-            // waiting for the running download, not one triggered by this button.
-            if (worker is { IsAlive: true } && status.State == ModelState.Downloading)
+            // If a download, or the hash of the existing file that goes before it, is already
+            // running, ignore the invalidate request — the user is waiting for the running
+            // download, not one triggered by this button, and a bad file fails that hash anyway.
+            if (worker is { IsAlive: true } && status.State is ModelState.Downloading or ModelState.NotStarted)
                 return;
             // Wait for the running thread to finish before clearing — a racing writer could clear status under us,
             // making the old thread act on stale state and skip downloading entirely.
@@ -159,9 +160,13 @@ public sealed class ModelStore
         };
         try
         {
-            if (Status.State == ModelState.Ready || VerifyExisting())
+            var marked = Status.State == ModelState.Ready;
+            if (marked || VerifyExisting())
             {
                 SetStatus(new ModelStatus(ModelState.Ready));
+                // SetStatus skips the Ready that Start already set from the marker.
+                if (marked)
+                    Changed?.Invoke(new ModelStatus(ModelState.Ready));
                 CleanUp();
                 return;
             }

@@ -254,9 +254,9 @@ public static class BadResultRules
         var current = new System.Text.StringBuilder();
         foreach (var cp in cps)
         {
-            // Only the basic Arabic block forms words; presentation forms and anything else end
-            // the current run.
-            if (cp is >= 0x0600 and <= 0x06FF)
+            // Only the basic Arabic block forms words; its digits and punctuation, presentation
+            // forms and anything else end the current run.
+            if (cp is >= 0x0600 and <= 0x06FF && !char.IsDigit((char)cp) && !char.IsPunctuation((char)cp))
             {
                 // Unify Persian ی/ک and alef maksura with ي/ك so the languages compare letter for letter.
                 current.Append(cp is 0x0649 or 0x06CC ? 'ي' : cp == 0x06A9 ? 'ك' : (char)cp);

@@ -676,15 +676,19 @@ public sealed class MainViewModel : ViewModelBase
     /// <summary>Asks before leaving a result that has not been saved.</summary>
     private bool ConfirmLeave(string confirmLabel)
     {
-        // The job directory's owner goes at once, so a build still under way must
-        // not be allowed to finish into a directory being deleted.
-        exportCancellation?.Cancel();
         // While this flag is set, a finishing export skips its save dialog instead of stacking a
         // second modal on top of this one.
         modalOpen = true;
         try
         {
-            return dialogs.Confirm(LeaveTitle, LeaveMessage, confirmLabel);
+            // Once the user leaves, the job directory's owner goes at once, so a build still under
+            // way must not be allowed to finish into a directory being deleted; staying keeps it.
+            if (!dialogs.Confirm(LeaveTitle, LeaveMessage, confirmLabel))
+            {
+                return false;
+            }
+            exportCancellation?.Cancel();
+            return true;
         }
         finally
         {
@@ -776,7 +780,7 @@ public sealed class MainViewModel : ViewModelBase
         }
 
         SetExportBuild(null);
-        // A modal leave prompt cancels the export, and a save dialog must not open on top of it or
+        // Leaving cancels the export, and a save dialog must not open on top of a leave prompt or
         // after the user chose to leave.
         if (cancelled || modalOpen)
         {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using FastOCR.DocumentExport;
+using FastOCR.DocumentExport.Tables;
 using FastOCR.Pdf;
 using FastOCR.Processing;
 using SixLabors.ImageSharp;
@@ -74,6 +75,23 @@ public sealed class DocumentExportTests : IDisposable
         var table = File.ReadAllText(markdown.Path);
         Assert.Contains("<table>\n<tr><td>Name</td><td>Qty</td><td>Price</td></tr>\n", table);
         Assert.Contains("<tr><td>Plum</td><td>7</td><td>2.10</td></tr>\n</table>", table);
+    }
+
+    [Fact]
+    public void GridWhoseSpanRunsPastItsEdgesFailsTheSpanCheck()
+    {
+        var blank = new Mask(200, 100, new byte[200 * 100]);
+        var table = new GridTable
+        {
+            Bbox = [0, 0, 200, 100], Xs = [0, 100, 200], Ys = [0, 50, 100], RowCount = 2, ColCount = 2,
+            Cells = [new() { Row = 0, Col = 0, Rowspan = 1, Colspan = 3 }, new() { Row = 1, Col = 0, Rowspan = 1, Colspan = 2 }],
+        };
+
+        var verdict = TableAcceptance.Accept(table, new TableScene([new TableUnit(0, 0, "word", 10, 10, 40, 30)]),
+            new Evidence(1, blank, blank, blank));
+
+        Assert.False(verdict.Accepted);
+        Assert.Contains("rectangular_spans", verdict.Failed);
     }
 
     [Theory]

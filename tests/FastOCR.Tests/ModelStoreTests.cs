@@ -34,6 +34,15 @@ public sealed class ModelStoreTests : IDisposable
         Assert.Null(server.Ranges[0]);
         Assert.True(server.Ranges[1] > 0);
         Assert.Contains(ModelState.Downloading, states);
+
+        // A later start finds the marker and announces Ready without asking the server again.
+        var again = new ModelStore(Options(server, SHA256.HashData(weights)));
+        var announced = new List<ModelState>();
+        again.Changed += status => { lock (announced) announced.Add(status.State); };
+        again.Start();
+        again.WaitUntilIdle();
+        Assert.Equal([ModelState.Ready], announced);
+        Assert.Equal(2, server.Ranges.Count);
     }
 
     [Fact]

@@ -33,7 +33,8 @@ static class TableAcceptance
         {
             bool holds;
             try { holds = check(table, scene, evidence); }
-            catch (PyException) { holds = false; }   // a cell named a word the scene does not hold
+            // A cell named a word the scene does not hold, or a span that runs past the edge lists.
+            catch (Exception error) when (error is PyException or ArgumentOutOfRangeException) { holds = false; }
             if (!holds) failures.Add(name);
         }
         return new Verdict(failures.Count == 0, failures);
