@@ -1,7 +1,7 @@
 namespace FastOCR.Languages;
 
 /// <summary>
-/// One entry in the settings language combo box (FastOCR-kqy).
+/// One entry in the settings language combo box.
 /// Display names are the languages' own names -- FastOCR is UI-English-only,
 /// so there is deliberately no localization layer and no duplicate native
 /// name. The stand-in entries are derived from the measured fallback chains
@@ -12,7 +12,7 @@ namespace FastOCR.Languages;
 /// ":auto" for automatic detection. Installed-but-unconfigured entries already
 /// appear as their own configured codes, so Key is disjoint from the configured
 /// set -- never a (tag, pack) RecognizerKey, which would retarget the recognizer
-/// away from the BCP-47 generics and their special cases (FastOCR-z9j).
+/// away from the BCP-47 generics and their special cases.
 /// </param>
 /// <param name="DisplayName">The language's own name, as the platform writes it.</param>
 /// <param name="EngineTag">The recognizer tag that serves it.</param>

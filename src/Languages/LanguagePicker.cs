@@ -2,7 +2,7 @@ namespace FastOCR.Languages;
 
 /// <summary>
 /// The three groups the settings language combo box renders. Returned by
-/// <see cref="LanguageResolver.Picker"/> (FastOCR-kqy).
+/// <see cref="LanguageCatalog.BuildPicker"/>.
 ///   - <see cref="Installed"/>: languages with active capture (in the
 ///     configured list AND pack probed on the machine), listed first and
 ///     flagged as such
