@@ -28,9 +28,9 @@ public static class PageScore
     public static double Common(string? text)
     {
         var safe = text ?? string.Empty;
-        var tokens = PythonText.NonSpaceLength(safe);
+        var nonSpace = PythonText.NonSpaceLength(safe);
         // Empty, null or whitespace-only text scores 0 before any analysis runs.
-        if (tokens == 0)
+        if (nonSpace == 0)
         {
             return 0d;
         }
@@ -44,7 +44,7 @@ public static class PageScore
             case UnicodeScript.Grek:
                 // Example: 40 non-space characters with an implausible share of 0.25 give 40 × (1
                 // − 0.5) = 20. Any share of 0.5 or more scores 0.
-                return tokens * (1d - System.Math.Min(1d, 2d * features.ImplausibleShare));
+                return nonSpace * (1d - System.Math.Min(1d, 2d * features.ImplausibleShare));
 
             case UnicodeScript.Hang:
             case UnicodeScript.Kana:
@@ -53,7 +53,7 @@ public static class PageScore
                 return PythonText.ToCodePoints(safe).Count(FunctionWords.Instance.CjkAll.Contains);
 
             default:
-                return tokens;
+                return nonSpace;
         }
     }
 
