@@ -8,8 +8,8 @@ public static class ProcessorFactory
     {
         // The stale sweep runs before the processor exists, so leftovers from earlier runs are
         // cleared before any new job writes into the same layout.
-        var layout = new JobArtifacts(null);
-        layout.CleanStale();
-        return new DocumentProcessor(layout, null, null);
+        var artifacts = new JobArtifacts(null);
+        artifacts.CleanStale();
+        return new DocumentProcessor(artifacts, null, null);
     }
 }
