@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices.WindowsRuntime;
+using FastOCR.Pdf;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;
@@ -89,7 +90,7 @@ internal static class DocumentInput
         // Downscale when the recognizer's per-axis cap or pixel budget demands it.
         var scale = Math.Min(1.0, Math.Min(
             (double)WindowsOcr.MaxImageDimension / Math.Max(decoder.PixelWidth, decoder.PixelHeight),
-            Math.Sqrt(32_000_000.0 / ((double)decoder.PixelWidth * decoder.PixelHeight))));
+            Math.Sqrt(PdfRasterizer.MaxPixels / ((double)decoder.PixelWidth * decoder.PixelHeight))));
         var transform = new BitmapTransform();
         if (scale < 1.0)
         {
