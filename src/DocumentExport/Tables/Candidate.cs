@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace FastOCR.DocumentExport.Tables;
 
-/// The outcome of the Stage-2 checks, with the names of those that failed.
+/// The outcome of the acceptance checks, with the names of those that failed.
 internal sealed record Verdict(bool Accepted, List<string> Failed);
 
 /// A grid, and the checks it stood.

@@ -27,8 +27,8 @@ internal static class RuledTables
     // rescue pass; a candidate whose cells cross a whole unit is rejected
     // with WholeFailure appended to its failures.
     // A failed pass warrants no geometry: detection returns no tables
-    // and the page keeps its truthful full-page evidence (plan.md
-    // "Integrity contract": truthful recall over confident slop).
+    // and the page keeps its truthful full-page evidence (truthful
+    // recall over confident slop).
     public static List<Candidate> Candidates(GrayImage gray, double pxPerPoint,
         IReadOnlyList<TableUnit> words)
     {
@@ -54,9 +54,9 @@ internal static class RuledTables
         }
         catch (PyException)
         {
-            // the detector's promised degradation (plan.md "Integrity
-            // contract"): a failed pass warrants no geometry -- detection
-            // returns no tables, evidence stays as captured
+            // the detector's promised degradation: a failed pass warrants
+            // no geometry -- detection returns no tables, evidence stays as
+            // captured
             return [];
         }
     }
@@ -81,7 +81,7 @@ internal static class RuledTables
             System.Globalization.CultureInfo.InvariantCulture),
             System.Globalization.CultureInfo.InvariantCulture);
 
-    // The on-disk shape of an accepted candidate (plan.md evidence):
+    // The on-disk shape of an accepted candidate:
     // integer column widths on a 0-1000 horizontal scale, plus each cell's
     // ordered id-bearing words. The verdict travels separately so every
     // attempt can be recorded.
