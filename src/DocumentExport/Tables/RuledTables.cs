@@ -16,8 +16,8 @@ internal sealed record DetectedTable(
 internal static class RuledTables
 {
     // The scale the detector's thresholds are calibrated for (TableRaster).
-    public static double CloudScale(double pageWidth, double pageHeight) =>
-        TableRaster.CloudScale(pageWidth, pageHeight);
+    public static double RenderScale(double pageWidth, double pageHeight) =>
+        TableRaster.RenderScale(pageWidth, pageHeight);
 
     // Machine-level failure names live with their owner (TableAcceptance);
     // this one is the gate's, a detector concern only.

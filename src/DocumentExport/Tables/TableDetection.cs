@@ -30,7 +30,7 @@ internal static class TableDetection
         ct.ThrowIfCancellationRequested();
         // The same scale both builds the gray image and is passed on to detection, so word
         // coordinates in points map onto pixels consistently.
-        double scale = RuledTables.CloudScale(pageWidth, pageHeight);
+        double scale = RuledTables.RenderScale(pageWidth, pageHeight);
         var gray = GrayImage.FromBgra(bgra, width, height, stride, pageWidth, pageHeight, scale);
         ct.ThrowIfCancellationRequested();
         return Tables(words, gray, scale);
@@ -45,7 +45,7 @@ internal static class TableDetection
         // The page's display size in points fixes the scale before the page is rendered at that
         // scale.
         PdfPageInfo page = document.GetPageInfo(pageIndex);
-        double scale = RuledTables.CloudScale(page.DisplayWidthPoints, page.DisplayHeightPoints);
+        double scale = RuledTables.RenderScale(page.DisplayWidthPoints, page.DisplayHeightPoints);
         return Tables(words, GrayImage.RenderPdf(document, pageIndex, scale), scale);
     }
 }

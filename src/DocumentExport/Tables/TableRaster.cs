@@ -21,7 +21,7 @@ internal static class TableRaster
     public const int MaxHoleCells = 4_000_000;
 
     // The render scale, held to MaxScale and then to the point where neither side passes MaxSide.
-    public static double CloudScale(double pageWidth, double pageHeight) =>
+    public static double RenderScale(double pageWidth, double pageHeight) =>
         Math.Min(MaxScale, MaxSide / Math.Max(pageWidth, pageHeight));
 
     // Tiled in 64-pixel bands so a column walk touches one cache-sized strip of the source at a time.
@@ -50,7 +50,7 @@ internal static class TableRaster
     public static bool HasRules(GrayImage gray, double pxPerPoint)
     {
         var (width, height) = (gray.Width, gray.Height);
-        // A render larger than MaxSide was never produced by CloudScale, so it is refused rather
+        // A render larger than MaxSide was never produced by RenderScale, so it is refused rather
         // than scanned.
         if (Math.Max(width, height) > MaxSide) return false;
         // At 3 pixels per point the thresholds are 240 dark pixels across and 90 down, with at
