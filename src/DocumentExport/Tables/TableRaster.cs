@@ -162,7 +162,7 @@ internal static class TableRaster
         // Vertical runs are found as horizontal runs of the transposed mask, so their row index is
         // x and their span is in y.
         var vertical = Runs(Transposed(rules, width, height), height, width,
-            Math.Max(InkOffset, Py.Round(8 * scale)));
+            Math.Max(15, Py.Round(MinRuleVerticalPt * scale)));
         return new Evidence(scale,
             new Mask(width, height, horizontal, true),
             new Mask(width, height, vertical, false),
