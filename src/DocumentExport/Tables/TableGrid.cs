@@ -162,7 +162,7 @@ internal static class TableGrid
             var tail = lines.SelectMany(l => l).Where(u => u.SourceWord == first.SourceWord).ToList();
             // The check allows a space of SpaceLines times the text height plus a two-unit slack:
             // if the line and the next word would have fitted, the break was a choice, not a wrap.
-            if (SpanWidth(lines[i]) + SpaceLines * height + SpanWidth(tail) <= width - 2) return true;
+            if (SpanWidth(lines[i]) + SpaceLines * height + SpanWidth(tail) <= width - CellMargin) return true;
         }
         return false;
     }
@@ -435,7 +435,7 @@ internal static class TableGrid
         }
         // The ink threshold is two square points scaled to pixels, 18 pixels at scale 3, so specks
         // below that are ignored.
-        return evidence.Ink.InkCount(axis == 0, acrossStart, Py.Round(across.Item2 * scale), start, end, skip) >= 2 * scale * scale;
+        return evidence.Ink.InkCount(axis == 0, acrossStart, Py.Round(across.Item2 * scale), start, end, skip) >= MarkArea * scale * scale;
     }
 
     /// <summary>
