@@ -18,12 +18,12 @@ internal static class PilBlur
         var sigmaSquared = sigma * sigma / passes;
         // The whole-pixel radius comes from the variance a box of width 2r + 1 adds, sigma² /
         // passes per pass.
-        float sqrt = (float)Math.Floor(((float)Math.Sqrt(12d * sigmaSquared + 1d) - 1d) / 2d);
-        float a = (2 * sqrt + 1) * (sqrt * (sqrt + 1) - 3 * sigmaSquared);
+        float whole = (float)Math.Floor(((float)Math.Sqrt(12d * sigmaSquared + 1d) - 1d) / 2d);
+        float a = (2 * whole + 1) * (whole * (whole + 1) - 3 * sigmaSquared);
         // The fraction added to the whole radius makes the passes' total variance match sigma²
         // exactly.
-        a /= 6 * (sigmaSquared - (sqrt + 1) * (sqrt + 1));
-        return sqrt + a;
+        a /= 6 * (sigmaSquared - (whole + 1) * (whole + 1));
+        return whole + a;
     }
 
     /// <summary>
