@@ -253,35 +253,35 @@ internal sealed class Mask
         byte[] cols = Cols;
         // Each column's pixels in the band are packed 64 to a ulong so neighbouring columns can be
         // merged by OR.
-        var sq = new ulong[hi - lo][];
-        for (int k = 0; k < sq.Length; k++)
+        var packed = new ulong[hi - lo][];
+        for (int k = 0; k < packed.Length; k++)
         {
-            sq[k] = new ulong[chunks];
+            packed[k] = new ulong[chunks];
             int x = lo + k;
             for (int p = topPx; p < bottomPx; p++)
             {
                 if (cols[x * Height + p] != 0)
                 {
-                    sq[k][(p - topPx) >> 6] |= 1UL << ((p - topPx) & 63);
+                    packed[k][(p - topPx) >> 6] |= 1UL << ((p - topPx) & 63);
                 }
             }
         }
         int run = 0;
-        var o = new ulong[chunks];
-        for (int k = 0; k < sq.Length; k++)
+        var merged = new ulong[chunks];
+        for (int k = 0; k < packed.Length; k++)
         {
-            Array.Clear(o);
+            Array.Clear(merged);
             // Up to window + 1 columns ending at column k are ORed, so a slightly slanted or
             // broken line still counts its rows once.
             for (int j = Math.Max(0, k - window); j <= k; j++)
             {
                 for (int c = 0; c < chunks; c++)
                 {
-                    o[c] |= sq[j][c];
+                    merged[c] |= packed[j][c];
                 }
             }
             int ones = 0;
-            foreach (var v in o)
+            foreach (var v in merged)
             {
                 ones += BitOperations.PopCount(v);
             }
