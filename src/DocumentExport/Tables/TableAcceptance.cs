@@ -338,7 +338,7 @@ static class TableAcceptance
         // Pieces of one source word ending in different cells split that word across a divider.
         if (splits.Values.Any(s => s.Count > 1)) return false;
 
-        var strewn = scene.Inside.Select(u => u.Id).ToHashSet();
+        var inside = scene.Inside.Select(u => u.Id).ToHashSet();
         // Units not in Inside are still checked: an unassigned word overlapping the table box by
         // more than the limit in both directions fails.
         foreach (var u in scene.Units)
@@ -349,7 +349,7 @@ static class TableAcceptance
                 var (x0, y0, x1, y1) = CellRect(table, table.Cells[index]);
                 if (Math.Max(x0 - u.X0, u.X1 - x1) > CrossingLimit(w) || Math.Max(y0 - u.Y0, u.Y1 - y1) > CrossingLimit(h)) return false;
             }
-            else if (!strewn.Contains(u.Id))
+            else if (!inside.Contains(u.Id))
             {
                 var (gx0, gy0, gx1, gy1) = (table.Bbox[0], table.Bbox[1], table.Bbox[2], table.Bbox[3]);
                 if (Math.Min(u.X1, gx1) - Math.Max(u.X0, gx0) > CrossingLimit(w) && Math.Min(u.Y1, gy1) - Math.Max(u.Y0, gy0) > CrossingLimit(h)) return false;
@@ -490,13 +490,13 @@ static class TableAcceptance
     static bool NoEmptySlivers(GridTable table, TableScene scene, Evidence evidence)
     {
         double height = LineHeight(scene);
-        var quotes = scene.Inside.Select(u => scene.Centres[u.Id]).ToList();
+        var centres = scene.Inside.Select(u => scene.Centres[u.Id]).ToList();
         (int Axis, List<double> Bounds)[] axes = [(0, table.Xs), (1, table.Ys)];
         foreach (var (axis, guide) in axes)
             for (int i = 0; i + 1 < guide.Count; i++)
             {
                 double a = guide[i], b = guide[i + 1];
-                bool holds = quotes.Any(c => a <= (axis == 0 ? c.X : c.Y) && (axis == 0 ? c.X : c.Y) < b);
+                bool holds = centres.Any(c => a <= (axis == 0 ? c.X : c.Y) && (axis == 0 ? c.X : c.Y) < b);
                 // Outer bands must always hold a word centre; inner empty bands pass only when at
                 // least a line and a half thick.
                 if (!holds && (i == 0 || i == guide.Count - 2 || (b - a) < SliverLines * height)) return false;
@@ -557,15 +557,15 @@ static class TableAcceptance
         var alongside = scene.Inside.Where(u => (centres[u.Id].X < edge) == (outward < 0))
             .Select(u => BandOf(ys, centres[u.Id].Y)).ToHashSet();
         // the bands the structure claims: a header above the ruled rows is never this side's verdict
-        int firstLine = TableGrid.HeaderBands(ys, table.Xs, scene.Inside, evidence, table.VirtualYs);
-        var structured = Enumerable.Range(firstLine, Math.Max(firstLine, table.RowCount) - firstLine).ToList();
+        int header = TableGrid.HeaderBands(ys, table.Xs, scene.Inside, evidence, table.VirtualYs);
+        var structured = Enumerable.Range(header, Math.Max(header, table.RowCount) - header).ToList();
         var around = scene.Units.Where(u => !inside.Contains(u.Id) && (centres[u.Id].X - x) * outward > 0).ToList();
 
         int proven = 0, contradicted = 0;
         foreach (int index in structured)
         {
             double top = ys[index], bottom = ys[index + 1];
-            var clear = TableGrid.LinesOfUnits(scene.Inside.Where(u => top <= centres[u.Id].Y && centres[u.Id].Y < bottom))
+            var insideBaselines = TableGrid.LinesOfUnits(scene.Inside.Where(u => top <= centres[u.Id].Y && centres[u.Id].Y < bottom))
                 .Select(Baseline).ToList();
             foreach (var line in TableGrid.LinesOfUnits(around.Where(u => top <= centres[u.Id].Y && centres[u.Id].Y < bottom)))
             {
@@ -574,7 +574,7 @@ static class TableAcceptance
                 if (evidence.Vertical.RuleBetween(evidence.Scale, top, bottom, x, outward > 0 ? line.Min(u => u.X0) : line.Max(u => u.X1), RuleCoverage)) continue;
                 proven++;
                 double baseline = Baseline(line);
-                if (clear.Any(b => Math.Abs(baseline - b) <= AlignLines * height)) contradicted++;
+                if (insideBaselines.Any(b => Math.Abs(baseline - b) <= AlignLines * height)) contradicted++;
             }
         }
         // The side fails when every outside line that is not fenced off shares a baseline with a
