@@ -173,7 +173,7 @@ internal static class TableRaster
     /// A 1D opening of one run by a kernel: the run is shrunk by the kernel and grown back, and a
     /// side on the line edge is not shrunk. End is exclusive; null means the run vanishes.
     /// </summary>
-    public static System.Nullable<Run> Opened(int start, int end, int length, int kernel)
+    public static Run? Opened(int start, int end, int length, int kernel)
     {
         var radius = kernel / 2;
         var shrunkStart = start == 0 ? 0 : start + radius;
@@ -407,7 +407,7 @@ internal static class TableRaster
             return r;
         }
         var touching = new List<(int, int, int, int)>();
-        var singles = new SortedSet<int>();
+        var joined = new SortedSet<int>();
         for (var i = 0; i < pieces.Count; i++)
         {
             var piece = pieces[i];
@@ -419,10 +419,10 @@ internal static class TableRaster
                     if (left <= piece.Y1 && piece.Y0 <= right)
                     {
                         parent[Root(prior)] = Root(i);
-                        // Only pieces that joined another end up in singles, so a lone rule never
+                        // Only pieces that joined another end up in joined, so a lone rule never
                         // forms a region.
-                        singles.Add(i);
-                        singles.Add(prior);
+                        joined.Add(i);
+                        joined.Add(prior);
                     }
                 }
             }
@@ -430,7 +430,7 @@ internal static class TableRaster
         }
         var groups = new Dictionary<int, List<Rect>>();
         var roots = new List<int>();
-        foreach (var p in singles)
+        foreach (var p in joined)
         {
             var root = Root(p);
             if (!groups.TryGetValue(root, out var list)) { list = []; groups[root] = list; roots.Add(root); }
