@@ -80,13 +80,13 @@ internal static class TableGrid
     public static List<double> OuterBounds(IReadOnlyList<double> bounds, double low, double high,
         IReadOnlyList<TableUnit> ws, int axis, (double, double) across, double margin = 4)
     {
-        bool hasWordAt(double a, double b) => ws.Any(w =>
+        bool HasWordAt(double a, double b) => ws.Any(w =>
             a <= w.Centre(axis) && w.Centre(axis) < b && across.Item1 <= w.Centre(1 - axis) && w.Centre(1 - axis) < across.Item2);
         var result = bounds.ToList();
         // Both the gap beyond the margin and a word in it are required, so a border drawn slightly
         // inside the region is not doubled by a second cut at the edge.
-        if (result[0] - low > margin && hasWordAt(low, result[0])) result.Insert(0, low);
-        if (high - result[^1] > margin && hasWordAt(result[^1], high)) result.Add(high);
+        if (result[0] - low > margin && HasWordAt(low, result[0])) result.Insert(0, low);
+        if (high - result[^1] > margin && HasWordAt(result[^1], high)) result.Add(high);
         return result;
     }
 
@@ -349,8 +349,8 @@ internal static class TableGrid
             if (stubLines == 0 && above > 0) stubLines = TextLines(StubOf(ys[above], ys[below])).Count;
             double height = band.Count == 0 ? 0 : Py.Median(band.Select(w => w.Y1 - w.Y0).ToList());
             var cells = new List<(List<List<TableUnit>>, double)>();
-            for (int u = 0; u + 2 < xs.Count; u++)
-                cells.Add((LinesOfUnits(CentredIn(band, xs[u + 1], xs[u + 2])), xs[u + 2] - xs[u + 1]));
+            for (int col = 0; col + 2 < xs.Count; col++)
+                cells.Add((LinesOfUnits(CentredIn(band, xs[col + 1], xs[col + 2])), xs[col + 2] - xs[col + 1]));
             var multi = cells.Where(c => c.Item1.Count > 1).ToList();
             // A band counts as wrapped only when every multi-line cell has the same line count and
             // every one of its breaks left room for the next word.
@@ -387,8 +387,8 @@ internal static class TableGrid
             var band = CentredIn(ws, xs[0], xs[xs.Count - 1], ys[d], ys[d + 1]);
             var lines = TextLines(band);
             var columns = new List<List<List<TableUnit>>>();
-            for (int l = 0; l + 1 < xs.Count; l++)
-                columns.Add(LinesOfUnits(CentredIn(band, xs[l], xs[l + 1])));
+            for (int col = 0; col + 1 < xs.Count; col++)
+                columns.Add(LinesOfUnits(CentredIn(band, xs[col], xs[col + 1])));
             // Stacked values lower the line threshold to 2, but only when the first column does
             // not hold exactly one line.
             bool stacked = columns[0].Count != 1 && columns.Any(StackedValues);
