@@ -16,8 +16,8 @@ internal sealed record DetectedTable(
 internal static class RuledTables
 {
     // The scale the detector's thresholds are calibrated for (TableRaster).
-    public static double CloudScale(double pageWidth, double pageHeight) =>
-        TableRaster.CloudScale(pageWidth, pageHeight);
+    public static double RenderScale(double pageWidth, double pageHeight) =>
+        TableRaster.RenderScale(pageWidth, pageHeight);
 
     // Machine-level failure names live with their owner (TableAcceptance);
     // this one is the gate's, a detector concern only.
@@ -27,8 +27,8 @@ internal static class RuledTables
     // rescue pass; a candidate whose cells cross a whole unit is rejected
     // with WholeFailure appended to its failures.
     // A failed pass warrants no geometry: detection returns no tables
-    // and the page keeps its truthful full-page evidence (plan.md
-    // "Integrity contract": truthful recall over confident slop).
+    // and the page keeps its truthful full-page evidence (truthful
+    // recall over confident slop).
     public static List<Candidate> Candidates(GrayImage gray, double pxPerPoint,
         IReadOnlyList<TableUnit> words)
     {
@@ -54,9 +54,9 @@ internal static class RuledTables
         }
         catch (PyException)
         {
-            // the detector's promised degradation (plan.md "Integrity
-            // contract"): a failed pass warrants no geometry -- detection
-            // returns no tables, evidence stays as captured
+            // the detector's promised degradation: a failed pass warrants
+            // no geometry -- detection returns no tables, evidence stays as
+            // captured
             return [];
         }
     }
@@ -81,7 +81,7 @@ internal static class RuledTables
             System.Globalization.CultureInfo.InvariantCulture),
             System.Globalization.CultureInfo.InvariantCulture);
 
-    // The on-disk shape of an accepted candidate (plan.md evidence):
+    // The on-disk shape of an accepted candidate:
     // integer column widths on a 0-1000 horizontal scale, plus each cell's
     // ordered id-bearing words. The verdict travels separately so every
     // attempt can be recorded.
@@ -253,35 +253,35 @@ internal sealed class Mask
         byte[] cols = Cols;
         // Each column's pixels in the band are packed 64 to a ulong so neighbouring columns can be
         // merged by OR.
-        var sq = new ulong[hi - lo][];
-        for (int k = 0; k < sq.Length; k++)
+        var packed = new ulong[hi - lo][];
+        for (int k = 0; k < packed.Length; k++)
         {
-            sq[k] = new ulong[chunks];
+            packed[k] = new ulong[chunks];
             int x = lo + k;
             for (int p = topPx; p < bottomPx; p++)
             {
                 if (cols[x * Height + p] != 0)
                 {
-                    sq[k][(p - topPx) >> 6] |= 1UL << ((p - topPx) & 63);
+                    packed[k][(p - topPx) >> 6] |= 1UL << ((p - topPx) & 63);
                 }
             }
         }
         int run = 0;
-        var o = new ulong[chunks];
-        for (int k = 0; k < sq.Length; k++)
+        var merged = new ulong[chunks];
+        for (int k = 0; k < packed.Length; k++)
         {
-            Array.Clear(o);
+            Array.Clear(merged);
             // Up to window + 1 columns ending at column k are ORed, so a slightly slanted or
             // broken line still counts its rows once.
             for (int j = Math.Max(0, k - window); j <= k; j++)
             {
                 for (int c = 0; c < chunks; c++)
                 {
-                    o[c] |= sq[j][c];
+                    merged[c] |= packed[j][c];
                 }
             }
             int ones = 0;
-            foreach (var v in o)
+            foreach (var v in merged)
             {
                 ones += BitOperations.PopCount(v);
             }

@@ -21,7 +21,7 @@ internal static class TableRaster
     public const int MaxHoleCells = 4_000_000;
 
     // The render scale, held to MaxScale and then to the point where neither side passes MaxSide.
-    public static double CloudScale(double pageWidth, double pageHeight) =>
+    public static double RenderScale(double pageWidth, double pageHeight) =>
         Math.Min(MaxScale, MaxSide / Math.Max(pageWidth, pageHeight));
 
     // Tiled in 64-pixel bands so a column walk touches one cache-sized strip of the source at a time.
@@ -50,7 +50,7 @@ internal static class TableRaster
     public static bool HasRules(GrayImage gray, double pxPerPoint)
     {
         var (width, height) = (gray.Width, gray.Height);
-        // A render larger than MaxSide was never produced by CloudScale, so it is refused rather
+        // A render larger than MaxSide was never produced by RenderScale, so it is refused rather
         // than scanned.
         if (Math.Max(width, height) > MaxSide) return false;
         // At 3 pixels per point the thresholds are 240 dark pixels across and 90 down, with at
@@ -162,7 +162,7 @@ internal static class TableRaster
         // Vertical runs are found as horizontal runs of the transposed mask, so their row index is
         // x and their span is in y.
         var vertical = Runs(Transposed(rules, width, height), height, width,
-            Math.Max(InkOffset, Py.Round(8 * scale)));
+            Math.Max(15, Py.Round(MinRuleVerticalPt * scale)));
         return new Evidence(scale,
             new Mask(width, height, horizontal, true),
             new Mask(width, height, vertical, false),
@@ -173,7 +173,7 @@ internal static class TableRaster
     /// A 1D opening of one run by a kernel: the run is shrunk by the kernel and grown back, and a
     /// side on the line edge is not shrunk. End is exclusive; null means the run vanishes.
     /// </summary>
-    public static System.Nullable<Run> Opened(int start, int end, int length, int kernel)
+    public static Run? Opened(int start, int end, int length, int kernel)
     {
         var radius = kernel / 2;
         var shrunkStart = start == 0 ? 0 : start + radius;
@@ -407,7 +407,7 @@ internal static class TableRaster
             return r;
         }
         var touching = new List<(int, int, int, int)>();
-        var singles = new SortedSet<int>();
+        var joined = new SortedSet<int>();
         for (var i = 0; i < pieces.Count; i++)
         {
             var piece = pieces[i];
@@ -419,10 +419,10 @@ internal static class TableRaster
                     if (left <= piece.Y1 && piece.Y0 <= right)
                     {
                         parent[Root(prior)] = Root(i);
-                        // Only pieces that joined another end up in singles, so a lone rule never
+                        // Only pieces that joined another end up in joined, so a lone rule never
                         // forms a region.
-                        singles.Add(i);
-                        singles.Add(prior);
+                        joined.Add(i);
+                        joined.Add(prior);
                     }
                 }
             }
@@ -430,7 +430,7 @@ internal static class TableRaster
         }
         var groups = new Dictionary<int, List<Rect>>();
         var roots = new List<int>();
-        foreach (var p in singles)
+        foreach (var p in joined)
         {
             var root = Root(p);
             if (!groups.TryGetValue(root, out var list)) { list = []; groups[root] = list; roots.Add(root); }
