@@ -276,7 +276,7 @@ public sealed class MainViewModel : ViewModelBase
 
     public ResultArtifacts? Artifacts => artifacts;
 
-    public string FailureTitle => failure?.Title ?? "Could not process this document";
+    public string FailureTitle => failure?.Title ?? FailureMessages.FailedTitle;
 
     public string FailureMessage => failure?.Message ?? string.Empty;
 

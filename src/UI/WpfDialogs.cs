@@ -15,7 +15,7 @@ public sealed class WpfDialogs(Func<Window> owner) : IDialogs
         var dialog = new OpenFileDialog
         {
             Title = "Choose a document",
-            Filter = "Documents (PDF, PNG, JPEG, TIFF, BMP)|*.pdf;*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.bmp|All files|*.*",
+            Filter = DocumentFiles.PickerFilter,
             CheckFileExists = true,
             Multiselect = false,
         };
