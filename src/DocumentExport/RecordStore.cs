@@ -1,6 +1,6 @@
 namespace FastOCR.DocumentExport;
 
-// Reads and writes the on-disk records (plan.md: "Files on disk").
+// Reads and writes the on-disk records.
 // The writer creates the directories a record needs, and the reader checks
 // that a record belongs to the page it was asked for before it is trusted.
 public static class RecordStore
