@@ -226,15 +226,15 @@ internal static class ExportGuard
         try
         {
             var zip = new ZipReader(path);
-            byte[]? context = zip.Read("word/document.xml");
-            if (context is null) return GuardResult.Failed("document.xml is missing");
+            byte[]? document = zip.Read("word/document.xml");
+            if (document is null) return GuardResult.Failed("document.xml is missing");
 
             var read = new StringBuilder();
             var media = new List<string>();
             var referenced = new HashSet<string>();
             try
             {
-                CollectDocument(context, read, media, referenced);
+                CollectDocument(document, read, media, referenced);
             }
             catch (XmlException exception)
             {
