@@ -23,20 +23,20 @@ public sealed partial class DocumentExportBuilder
     public TablesDetector TablesDetector { get; init; } = PageRecordTables.DetectNative;
     public FigureExtractor FigureExtractor { get; init; } = PdfFigures.Extract;
 
-    private static (string File, bool Markdown)[] Candidates(ExportFormat format) =>
+    private static (string File, bool HasPictures)[] Candidates(ExportFormat format) =>
         format == ExportFormat.Word
             ? [("result.docx", false)]
             : [("result-markdown.zip", true), ("result.md", false)];
 
     private static string Sidecar(string path) => path + ".layout";
 
-    public static (string Path, bool Markdown, bool Composed)? CachedPath(
+    public static (string Path, bool HasPictures, bool Composed)? CachedPath(
         ExportFormat format,
         string job,
         string layoutState = "none",
         string? manifestState = null)
     {
-        foreach (var (file, markdown) in Candidates(format))
+        foreach (var (file, hasPictures) in Candidates(format))
         {
             var path = Path.Combine(job, file);
             if (!File.Exists(path))
@@ -53,13 +53,13 @@ public sealed partial class DocumentExportBuilder
                 return null;
             }
 
-            return (path, markdown, composed);
+            return (path, hasPictures, composed);
         }
 
         return null;
     }
 
-    public (string Path, bool Markdown, bool Composed)? CachedExport(ExportFormat format, string job) =>
+    public (string Path, bool HasPictures, bool Composed)? CachedExport(ExportFormat format, string job) =>
         CachedPath(format, job, Layout?.State ?? "none", LayoutManifestState);
 
     private static void WriteState(string state, bool applied, string path)
@@ -103,9 +103,9 @@ public sealed partial class DocumentExportBuilder
     {
         // A still-valid earlier export is returned without rebuilding; its stored flag says
         // whether layout was applied.
-        if (CachedExport(format, result.JobDirectory) is var (cached, memory, applied))
+        if (CachedExport(format, result.JobDirectory) is var (cached, hasPictures, applied))
         {
-            return new ExportOutcome(cached, format, memory, false, "", applied);
+            return new ExportOutcome(cached, format, hasPictures, false, "", applied);
         }
 
         using var source = new PageSource(result, this, cancellationToken);
