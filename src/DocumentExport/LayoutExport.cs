@@ -66,7 +66,7 @@ sealed class Segment
             : next.Rect.X0 - Rect.X1;
         // With a smaller word height of 20, gaps from -10 to 50 pixels continue the row, so slight
         // overlaps between boxes still count.
-        return gap >= -0.5 * height && gap <= 2.5 * height;
+        return gap >= -0.5 * height && gap <= ExportLayout.RowGap * height;
     }
 
     /// <summary>

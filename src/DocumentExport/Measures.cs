@@ -95,10 +95,10 @@ internal sealed class Measures
     {
         var segment = segments[index];
         // A line of more than eight words is never taken as a running header or footer.
-        if (segment.Words.Length > 8) return false;
+        if (segment.Words.Length > ExportLayout.RunningMaxWords) return false;
         double top = segments.Min(s => s.Rect.Y0);
         double bottom = segments.Max(s => s.Rect.Y1);
-        double band = .07 * pageHeight;
+        double band = ExportLayout.EdgeBand * pageHeight;
         double mid = segment.Rect.MidY;
         bool edge;
         // A line counts as being at an edge only when it is within 7% of the page height of the
@@ -114,7 +114,7 @@ internal sealed class Measures
             .Where(s => !ExportText.IsWhitespace(s))];
         // Eight or fewer non-space scalars with no letter (such as a page number) at an edge
         // always count as running.
-        if (letters.Length <= 8 && !letters.Any(ExportText.IsLetter)) return true;
+        if (letters.Length <= ExportLayout.FolioMaxChars && !letters.Any(ExportText.IsLetter)) return true;
         // An edge line with letters counts as running only when no horizontally overlapping
         // segment lies within 1.5 pitches of it.
         return !Enumerable.Range(0, segments.Count).Any(other =>
@@ -141,9 +141,9 @@ internal sealed class Measures
                 double shared = Math.Min(ra.Y1, rb.Y1) - Math.Max(ra.Y0, rb.Y0);
                 if (shared < .5 * Math.Min(ra.Height, rb.Height)) continue;
                 double gap = Math.Max(rb.X0 - ra.X1, ra.X0 - rb.X1);
-                if (gap <= 2.5 * Math.Min(segments[a].WordHeight, segments[b].WordHeight))
+                if (gap <= ExportLayout.RowGap * Math.Min(segments[a].WordHeight, segments[b].WordHeight))
                     continue;
-                beside = Math.Max(ra.Width, rb.Width) >= 2 * Math.Min(ra.Width, rb.Width);
+                beside = Math.Max(ra.Width, rb.Width) >= ExportLayout.BesideRatio * Math.Min(ra.Width, rb.Width);
             }
             if (beside) susp++;
         }
@@ -153,7 +153,7 @@ internal sealed class Measures
 
     // Width reaches less than 0.8 of the measure.
     private bool Short(int index) =>
-        segments[index].Rect.Width < .8 * measure[contexts[index]];
+        segments[index].Rect.Width < ExportLayout.ShortLine * measure[contexts[index]];
 
     // The neighbouring line that is most leftward (under RTL: most rightward)
     // in its column band, measured as the indentation of the segment's own
@@ -205,26 +205,26 @@ internal sealed class Measures
             && !(ExportText.LastNonWhitespace(texts[index]) is { } hyphen
                 && ExportText.Hyphens.Contains(hyphen)))
             return 'P';
-        if (drop <= 0 || drop > 1.5 * step || !upper.OverlapsHorizontally(lower)) return 'P';
+        if (drop <= 0 || drop > ExportLayout.Gap * step || !upper.OverlapsHorizontally(lower)) return 'P';
         if (Bullet.IsMatch(texts[next])) return 'P';
         int? last = ExportText.LastNonWhitespace(texts[index]);
         if (Enumerator.IsMatch(texts[next])
             && (Short(index) || ExportText.EndsSentence(texts[index]) || last is 0x3A or 0x3B))
             return 'P';
-        if (ExportText.EndsSentence(texts[index]) && (Indent(next) >= .5 * step || Short(index)))
+        if (ExportText.EndsSentence(texts[index]) && (Indent(next) >= ExportLayout.SentenceIndent * step || Short(index)))
             return 'P';
-        if (Indent(next) >= .8 * step && (Short(index) || ExportText.StartsUpper(texts[next])))
+        if (Indent(next) >= ExportLayout.Indent * step && (Short(index) || ExportText.StartsUpper(texts[next])))
             return 'P';
         double tallUpper = segments[index].TallestWord, tallLower = segments[next].TallestWord;
         // A heading needs both a 25% size jump between the two lines and a size above 1.25 times
         // the page's tallest-word median.
-        if (Math.Max(tallUpper, tallLower) > 1.25 * Math.Min(tallUpper, tallLower)
-            && Math.Max(tallUpper, tallLower) > 1.25 * tallBody)
+        if (Math.Max(tallUpper, tallLower) > ExportLayout.HeadingSize * Math.Min(tallUpper, tallLower)
+            && Math.Max(tallUpper, tallLower) > ExportLayout.HeadingSize * tallBody)
             return 'P';
         double heightUpper = segments[index].WordHeight, heightLower = segments[next].WordHeight;
         // A smaller line in the foot band that carries a note mark or an indent starts a footnote.
-        if (lower.MidY >= footBand && heightLower < .92 * heightUpper
-            && (NoteMark.IsMatch(texts[next]) || Indent(next) >= .8 * step))
+        if (lower.MidY >= footBand && heightLower < ExportLayout.FootnoteSize * heightUpper
+            && (NoteMark.IsMatch(texts[next]) || Indent(next) >= ExportLayout.Indent * step))
             return 'P';
         // A line under 0.6 of the measure ends a paragraph unless it ends with a hyphen or comma,
         // or the next line starts lowercase. A line with no non-space scalar never triggers this
@@ -244,15 +244,15 @@ internal sealed class Measures
         // The range is segments from to to-1, so there are to-from-1 adjacent pairs. When to is
         // from+1 there are no pairs, needed is 0 and the first test returns true.
         int pairs = to - from - 1;
-        double needed = .6 * pairs;
+        double needed = ExportLayout.VerseShare * pairs;
         if (Enumerable.Range(from, pairs)
-            .Count(i => segments[i].Rect.Width < .7 * measure[contexts[i]]) >= needed)
+            .Count(i => segments[i].Rect.Width < ExportLayout.VerseLine * measure[contexts[i]]) >= needed)
             return true;
         if (Enumerable.Range(from, pairs).Count(i =>
             ExportText.EndsSentence(texts[i], ExportText.ClauseMarks)
             && !ExportText.StartsLower(texts[i + 1])) >= needed)
             return true;
-        return Enumerable.Range(from, to - from).Count(Halves) >= .6 * (to - from);
+        return Enumerable.Range(from, to - from).Count(Halves) >= ExportLayout.VerseShare * (to - from);
     }
 
     // A gap between neighbouring words, wide as the line is high, near the
@@ -267,8 +267,8 @@ internal sealed class Measures
             var right = page.Boxes[order[position + 1]];
             // Example: for a line 20 high and 400 wide, a gap of at least 18 whose centre is
             // within 60 of the line's middle splits it into halves.
-            if (right.X0 - left.X1 >= .9 * rect.Height
-                && Math.Abs((left.X1 + right.X0) / 2 - rect.MidX) <= .15 * rect.Width)
+            if (right.X0 - left.X1 >= ExportLayout.HalfGap * rect.Height
+                && Math.Abs((left.X1 + right.X0) / 2 - rect.MidX) <= ExportLayout.HalfMiddle * rect.Width)
                 return true;
         }
         return false;
