@@ -185,11 +185,11 @@ internal static class ExportGuard
     /// lines are split on '\n' only and may keep a trailing '\r'.
     /// </summary>
     private static readonly Regex Marker = new(
-        @"^<!-- page [0-9]+ -->(?:\r\n|[\n\u000B\u000C\r\u0085\u2028\u2029])?\z",
+        @"^<!-- page [0-9]+ -->" + RegexText.EndOfLine,
         RegexOptions.CultureInvariant);
     private static readonly Regex Picture = new(
         @"^!\[Picture on page [0-9]+\]\((assets/page-[0-9]{4,}-figure-[0-9]+\.png)\)" +
-        @"(?:\r\n|[\n\u000B\u000C\r\u0085\u2028\u2029])?\z",
+        RegexText.EndOfLine,
         RegexOptions.CultureInvariant);
     /// <summary>
     /// Region pictures need exactly five page digits, while plain pictures accept four or more;
@@ -197,7 +197,7 @@ internal static class ExportGuard
     /// </summary>
     private static readonly Regex Region = new(
         @"^!\[(?:Picture|Formula) on page [0-9]+\]\((assets/page-[0-9]{5}-region-[0-9]+\.png)\)" +
-        @"(?:\r\n|[\n\u000B\u000C\r\u0085\u2028\u2029])?\z",
+        RegexText.EndOfLine,
         RegexOptions.CultureInvariant);
     /// <summary>
     /// Spans are either absent or at least 2, so rowspan="1" or a leading zero fails the grammar,
@@ -206,7 +206,7 @@ internal static class ExportGuard
     private static readonly Regex TableGrammar = new(
         @"^<table>\n(?:<tr>(?:<td(?: rowspan=""(?:[2-9]|[1-9][0-9]+)"")?(?: colspan=""(?:[2-9]|[1-9][0-9]+)"")?>" +
         @"(?:[^<>&\n]|&amp;|&lt;|&gt;|<br>)*</td>)*</tr>\n)*</table>" +
-        @"(?:\r\n|[\n\u000B\u000C\r\u0085\u2028\u2029])?\z",
+        RegexText.EndOfLine,
         RegexOptions.CultureInvariant);
     /// <summary>
     /// The lazy group stops at the first &lt;/td&gt;; the grammar has already ruled out '&lt;'

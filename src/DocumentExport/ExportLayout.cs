@@ -45,7 +45,7 @@ public static class ExportLayout
     internal const double HalfMiddle = 0.15;
 
     private static readonly Regex AssetPath = new(
-        @"^assets/page-[0-9]{4,}-figure-[0-9]+\.png(?:\r\n|[\n\u000B\u000C\r\u0085\u2028\u2029])?\z",
+        @"^assets/page-[0-9]{4,}-figure-[0-9]+\.png" + RegexText.EndOfLine,
         RegexOptions.CultureInvariant);
 
     public static PageLayout Layout(PageRecord record)
