@@ -42,20 +42,20 @@ public static class ComposedExport
             var writer = new MarkdownWriter();
             for (var i = 0; i < records.Count; i++)
                 writer.Append(records[i], rungLayouts[i], rungComposed?[i], assets);
-            // hasPictures here reports composed pages; the returned flag instead reports whether a
-            // zip was written.
-            var hasPictures = writer.ComposedPages > 0;
+            // hasComposedPages here reports composed pages; the returned flag instead reports whether
+            // a zip was written.
+            var hasComposedPages = writer.ComposedPages > 0;
             // With no pictures and no region assets a plain UTF-8 file without a BOM is written;
             // otherwise the output is a zip holding the assets.
             if (writer.Pictures.Count == 0 && writer.RegionAssets.Count == 0)
             {
                 File.WriteAllBytes(path, new System.Text.UTF8Encoding(false).GetBytes(writer.Markdown));
                 return (false, writer.ComposedPages, ExportGuard.CheckMarkdownFile(
-                    path, writer.Reference.Text, hasPictures));
+                    path, writer.Reference.Text, hasComposedPages));
             }
             writer.WriteZip(path, exportDirectory);
             return (true, writer.ComposedPages, ExportGuard.CheckMarkdownZip(
-                path, writer.Reference.Text, hasPictures));
+                path, writer.Reference.Text, hasComposedPages));
         });
 
     /// <summary>The export-time rungs over finished geometry: every verify
