@@ -210,7 +210,7 @@ public sealed class LayoutWorkerClient
             child.Refresh();
             return child.PeakWorkingSet64;
         }
-        catch (Exception free) when (free is InvalidOperationException or Win32Exception)
+        catch (Exception gone) when (gone is InvalidOperationException or Win32Exception)
         {
             // The process has exited or cannot be queried, so zero stands in and the peak kept so
             // far is left as it was.
@@ -225,7 +225,7 @@ public sealed class LayoutWorkerClient
             child.Refresh();
             return child.PeakPagedMemorySize64;
         }
-        catch (Exception free) when (free is InvalidOperationException or Win32Exception)
+        catch (Exception gone) when (gone is InvalidOperationException or Win32Exception)
         {
             return 0;
         }
@@ -238,7 +238,7 @@ public sealed class LayoutWorkerClient
         {
             return child.TotalProcessorTime;
         }
-        catch (Exception free) when (free is InvalidOperationException or Win32Exception
+        catch (Exception gone) when (gone is InvalidOperationException or Win32Exception
                                          or NotSupportedException)
         {
             return null;
