@@ -202,7 +202,7 @@ public sealed class ModelStore
                 CleanUp();
                 return;
             }
-            catch (Exception no) when (no is FatalDownloadException or UnauthorizedAccessException)
+            catch (Exception fatal) when (fatal is FatalDownloadException or UnauthorizedAccessException)
             {
                 SetStatus(new ModelStatus(ModelState.Failed));
                 return;
