@@ -13,7 +13,7 @@ public static class LayoutWorker
     public const int ExitWeightsMismatch = 3;
     public const int ExitUnavailable = 4;
     public const int ExitSourceUnreadable = 5;
-    private const double CropPixelsPerPoint = 200.0 / 72;
+    private const double CropPixelsPerPoint = PageRender.PixelsPerPoint;
     private const string CrashPageVariable = "FASTOCR_LAYOUT_HELPER_CRASH_PAGE";
 
     public static int Run(string[] args, Stream input, Stream output, Stream error)
